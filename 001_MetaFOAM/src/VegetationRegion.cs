@@ -19,7 +19,7 @@ public class VegetationRegion : Region
          new(TopFolder.system,"air","setFieldsDict"),
          new EntryKey("regions", "zoneToCell", "zone"),
          Name,
-         isAppend: false
+         addtoLast: false
       ));
       
       Foamist fieldValue = new();
@@ -31,14 +31,14 @@ public class VegetationRegion : Region
          new(TopFolder.system, "air", "setFieldsDict"),
          new EntryKey("regions", "zoneToCell", "fieldValues"),
          fieldValue,
-         isAppend: false
+         addtoLast: false
       ));
       
       this.Setting.AddEntry(new(
          new(TopFolder.system,Name,"createPatchDict"),
          new EntryKey("patches", "0", "patches"),
          "(" + Name + ")",
-         isAppend: false
+         addtoLast: false
       ));
       
       // These keys address actions 0 and 1 by position. Action 0 takes the region name, and action
@@ -47,7 +47,7 @@ public class VegetationRegion : Region
          new(TopFolder.system,"air","topoSetDict"),
          new EntryKey("actions", "0", "name"),
          Name,
-         isAppend: false
+         addtoLast: false
       ));
       this.Setting.AddEntry(new(
          new(TopFolder.system, "air", "topoSetDict"),
@@ -59,13 +59,13 @@ public class VegetationRegion : Region
          new(TopFolder.system,"air","topoSetDict"),
          new EntryKey("actions", "1", "sourceInfo", "set"),
          Name,
-         isAppend: false
+         addtoLast: false
       ));
       this.Setting.AddEntry(new(
          new(TopFolder.system,"air","topoSetDict"),
          new EntryKey("actions", "1", "name"),
          Name,
-         isAppend: false
+         addtoLast: false
       ));
       // Add as Geometry to snappyHexMeshDicts
       Foamonary mesh_foamonary = new();
@@ -76,13 +76,13 @@ public class VegetationRegion : Region
          new(TopFolder.system, "snappyHexMeshDict.air"),
          new EntryKey("geometry", this.Name),
          mesh_foamonary,
-         isAppend: false
+         addtoLast: false
       ));
       this.Setting.AddEntry(new(
          new(TopFolder.system, "snappyHexMeshDict.veg"),
          new EntryKey("geometry", this.Name),
          mesh_foamonary,
-         isAppend: false
+         addtoLast: false
       ));
    }
 

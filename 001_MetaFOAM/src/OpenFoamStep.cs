@@ -1,0 +1,27 @@
+namespace MetaFOAM;
+
+/// <summary>
+/// One numbered OpenFOAM step: its shell commands and the log file they tee into.
+/// <see cref="WaitForSuccess"/> marks a stop-and-check point: the run halts there until
+/// <see cref="ExpectedOutputFile"/> (under constant/triSurface) exists on the host.
+/// </summary>
+public sealed class OpenFoamStep
+{
+    public OpenFoamStep(int index, string name, string logFile, IEnumerable<string> commands,
+        bool waitForSuccess = false, string? expectedOutputFile = null)
+    {
+        Index = index;
+        Name = name;
+        LogFile = logFile;
+        Commands = commands.ToList();
+        WaitForSuccess = waitForSuccess;
+        ExpectedOutputFile = expectedOutputFile;
+    }
+
+    public int Index { get; }
+    public string Name { get; }
+    public string LogFile { get; }
+    public IReadOnlyList<string> Commands { get; }
+    public bool WaitForSuccess { get; }
+    public string? ExpectedOutputFile { get; }
+}
