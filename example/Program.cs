@@ -1,0 +1,13 @@
+// The example program: does Grasshopper's part for the two plug-ins and calls the MetaFOAM library.
+// One command a start; see README.md.
+
+return args.FirstOrDefault() switch
+{
+    _ => Usage(),
+};
+
+static int Usage()
+{
+    Console.Error.WriteLine("usage: dotnet run --project example -- <command> [options]");
+    return 2;
+}
