@@ -4,9 +4,9 @@ using Xunit;
 namespace GalreDor.Tests.MetaFOAM;
 
 /// <summary>A case holding the containers a test gives it (Case is abstract).</summary>
-sealed class TestCase : Case
+sealed class ContainersCase : Case
 {
-    public TestCase(string name, string workDir, params FileContainer[] containers) : base(name, workDir)
+    public ContainersCase(string name, string workDir, params FileContainer[] containers) : base(name, workDir)
     {
         foreach (var fc in containers) AddFileContainer(fc);
     }
@@ -72,7 +72,7 @@ public sealed class CaseFolderTests : IDisposable
     {
         var dict = new DictionaryContainer(new Address(TopFolder.system, "controlDict"), "application foamRun;");
         var raw = new RawContainer(new Address(TopFolder.constant, "air", "g"), "value (0 0 -9.81);\n");
-        var c = new TestCase("c1", _dir, dict, raw);
+        var c = new ContainersCase("c1", _dir, dict, raw);
 
         var log = c.WriteCase();
 
@@ -92,8 +92,8 @@ public sealed class CaseFolderTests : IDisposable
     [Fact]
     public void CaseNameAndFolderAreValidated()
     {
-        Assert.Contains("Invalid identifier", Assert.Throws<ArgumentException>(() => new TestCase("my case!", _dir)).Message);
-        Assert.Contains("Path traversal", Assert.Throws<ArgumentException>(() => new TestCase("c1", "runs/../etc")).Message);
+        Assert.Contains("Invalid identifier", Assert.Throws<ArgumentException>(() => new ContainersCase("my case!", _dir)).Message);
+        Assert.Contains("Path traversal", Assert.Throws<ArgumentException>(() => new ContainersCase("c1", "runs/../etc")).Message);
     }
 
     [Fact]

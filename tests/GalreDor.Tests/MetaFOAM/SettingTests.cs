@@ -14,7 +14,7 @@ public class SettingTests
     [Fact]
     public void EntriesModifyTheCaseAndLogWhatHappened()
     {
-        var c = new TestCase("c1", "", Dict("U", "internalField uniform (0 0 0);\nvertices\n(\n    (0 0 0)\n);\n"));
+        var c = new ContainersCase("c1", "", Dict("U", "internalField uniform (0 0 0);\nvertices\n(\n    (0 0 0)\n);\n"));
         var inlet = new Foamonary();
         inlet.AddValue("type", "fixedValue");
 
@@ -72,7 +72,7 @@ public class SettingTests
     public void AblSettingFillsInletProfilesOfTheCase()
     {
         var setting = UmfAblSetting.Build(5, 10, 3, 4, 0, 0.1);
-        var c = new TestCase("abl", "", Dict("U", "internalField uniform (0 0 0);\n"), Dict("k"), Dict("epsilon"), Dict("nut"));
+        var c = new ContainersCase("abl", "", Dict("U", "internalField uniform (0 0 0);\n"), Dict("k"), Dict("epsilon"), Dict("nut"));
 
         Assert.Equal(18, setting.Entries.Count);
         Assert.All(setting.Entries.Select(e => e.Modify(c)), log => Assert.Matches("^(ADDED|REPLACED) ", log));
