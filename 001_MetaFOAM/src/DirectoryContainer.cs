@@ -29,6 +29,7 @@ public abstract class DirectoryContainer
     public DirectoryContainer(string name, List<FileContainer> FCs)
     {
         Name = name;
+        _fileContainers = new List<FileContainer>();
         foreach (var fcIt in FCs)
         {
             FileContainers.Add(fcIt.Copy());

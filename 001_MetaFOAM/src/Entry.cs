@@ -13,7 +13,7 @@ namespace MetaFOAM
 
         public Entry(Address address, EntryKey key, double value, bool addtoLast = false)
         {
-            Address = address; Key = key; Value = value.ToString(); AddToLast = addtoLast;
+            Address = address; Key = key; Value = value.ToString(System.Globalization.CultureInfo.InvariantCulture); AddToLast = addtoLast;
         }
 
         public Entry(Address address, EntryKey key, Foamonary value, bool addtoLast = false)

@@ -84,7 +84,7 @@ namespace MetaFOAM
                 // Move to the start of the value (skip spaces after key)
                 int valueStart = keyEnd;
                 while (valueStart < lineSpan.Length && IsSeparator(lineSpan[valueStart])) valueStart++;
-                if (valueStart >= lineSpan.Length) break; // Line ends after key
+                if (valueStart >= lineSpan.Length) continue; // Line ends after key
 
                 var valueOrVectorSpan = lineSpan.Slice(valueStart);
                 Foamist valueListFoamist = new Foamist();
@@ -174,7 +174,8 @@ namespace MetaFOAM
                 main.AddFoamanary(inner);
             }
 
-            Foamonary = main;
+            Foamonary = new Foamonary();
+            Foamonary.AddFoamist(" ", main);
         }
 
         public bool ContainsVectors { get; set; }

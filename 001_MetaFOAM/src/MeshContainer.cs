@@ -51,7 +51,7 @@ namespace MetaFOAM
             Directory.CreateDirectory(Path.Combine(caseDir, Address.GetDirectory()));
             if(STLMesh != null)
             {
-                string? meshPath = Path.Combine(caseDir, Address.GetDirectory(), Address.FileName + ".stl");
+                string? meshPath = Path.Combine(caseDir, Address.GetDirectory(), Address.FileName.EndsWith(".stl") ? Address.FileName : Address.FileName + ".stl");
                 if(string.IsNullOrEmpty(meshPath))
                 {
                     return false;
@@ -61,7 +61,7 @@ namespace MetaFOAM
             }
             else if (OBJMesh != null)
             {
-                string? meshPath = Path.Combine(caseDir, Address.GetDirectory(), Address.FileName + ".obj");
+                string? meshPath = Path.Combine(caseDir, Address.GetDirectory(), Address.FileName.EndsWith(".obj") ? Address.FileName : Address.FileName + ".obj");
                 if (string.IsNullOrEmpty(meshPath))
                 {
                     return false;

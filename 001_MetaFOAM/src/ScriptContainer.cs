@@ -43,6 +43,11 @@ namespace MetaFOAM
             return new ScriptContainer(Address, GetRawContent());
         }
 
+        public override string GetRawContent()
+        {
+            return string.Concat(ContentFoamonary.content.Values.Select(line => $"{line}".TrimEnd('\n') + "\n"));
+        }
+
         public override bool Write(string caseDir)
         {
             string? content = GetRawContent();

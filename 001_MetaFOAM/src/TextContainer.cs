@@ -31,8 +31,6 @@ namespace MetaFOAM
             }
         }
 
-        public Foamonary Foamonary { get; set; }
-
         public override FileContainer Copy()
         {
             return new TextContainer(Address, GetRawContent());

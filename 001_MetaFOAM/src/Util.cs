@@ -415,7 +415,7 @@ public class Util
                             .AppendLine(key);
                     
                 }
-                else
+                else if (!int.TryParse(key, out _) || printAll)
                 {
                     SB.Append(' ', indentLevel * 2)
                         .AppendLine(kvp.Key);
@@ -819,7 +819,7 @@ public class Util
             _ => null
         };
 
-        if (newFC != null)
+        if (newFC?.Foamonary != null)
         {
             var content = DeserializeToFoamanary(newFC.Foamonary);
             newFC.Foamonary = content;
