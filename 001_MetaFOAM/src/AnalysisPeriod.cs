@@ -28,6 +28,8 @@ public static class AnalysisPeriod
         int endDay = Math.Min(ed, 31);
         int startHour = sh - 1;
         int endHour = Math.Min(eh, 24);
+        // Dates as month * 31 + day; a start after the end wraps over the new year.
+        int startDate = startMonth * 31 + startDay, endDate = (endMonth - 1) * 31 + endDay;
 
         var hours = new List<int>();
         int hourIndex = 0;
@@ -38,8 +40,8 @@ public static class AnalysisPeriod
                 for (int hour = 0; hour < 24; hour++)
                 {
                     hourIndex++;
-                    if (month >= startMonth && month < endMonth
-                        && day >= startDay && day < endDay
+                    int date = month * 31 + day;
+                    if ((startDate < endDate ? date >= startDate && date < endDate : date >= startDate || date < endDate)
                         && hour >= startHour && hour < endHour)
                     {
                         hours.Add(hourIndex);

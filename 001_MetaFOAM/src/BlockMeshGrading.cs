@@ -98,9 +98,13 @@ public static class BlockMeshGrading
         var segments = RefinementSegments(f1, f2, expansion);
 
         double position = 0.0;
+        int used = 0, seg = 0;
         foreach (var (fraction, cells, ratio) in segments)
         {
-            int segCells = Math.Max(1, (int)Math.Round(cells * totalCells));
+            // at least one cell a segment while cells remain; the last segment takes the rest
+            int segCells = ++seg == segments.Count ? totalCells - used
+                : Math.Min(totalCells - used, Math.Max(1, (int)Math.Round(cells * totalCells)));
+            used += segCells;
             double delta = segCells == 1 || Math.Abs(ratio - 1.0) < 1e-9
                 ? 1.0
                 : Math.Pow(ratio, 1.0 / (segCells - 1));
@@ -115,10 +119,7 @@ public static class BlockMeshGrading
             }
         }
 
-        if (fractions[^1] < 1.0)
-        {
-            fractions.Add(1.0);
-        }
+        fractions[^1] = 1.0;
 
         return fractions;
     }
@@ -190,10 +191,7 @@ public static class BlockMeshGrading
             first *= delta;
         }
 
-        if (fractions[^1] < 1.0)
-        {
-            fractions.Add(1.0);
-        }
+        fractions[^1] = 1.0;
 
         return fractions;
     }

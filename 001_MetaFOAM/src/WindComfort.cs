@@ -101,7 +101,7 @@ public static class WindComfort
         new(4, 10.0, Pct(5.0),  "Walking",            "D",   ComfortOperator.Smaller),
         new(5, 10.0, Pct(5.0),  "Uncomfortable",      "E",   ComfortOperator.Greater),
         new(6, 15.0, Pct(0.023), "Unsafe",            "S15", ComfortOperator.Greater),
-        new(7, 15.0, Pct(0.023), "Unsafe",            "S20", ComfortOperator.Greater),
+        new(7, 20.0, Pct(0.023), "Unsafe",            "S20", ComfortOperator.Greater),
     ];
 
     /// <summary>Davenport — 6 rows.</summary>

@@ -141,9 +141,10 @@ public static class WindSystem
 
             if (!dirComputed[weatherDir])
             {
-                // Without interpolation, the closest direction gets full weight and the high index
-                // equals the low one, so the second term in ComputeAnnualWindSpeed adds zero.
-                if (!interpolate)
+                // Without interpolation, or for a simulated direction, the closest direction gets
+                // full weight and the high index equals the low one, so the second term in
+                // ComputeAnnualWindSpeed adds zero.
+                if (!interpolate || Array.IndexOf(simulatedDirs, weatherDir) >= 0)
                 {
                     var closestIdx = ClosestIndex(simulatedDirs, weatherDir);
                     dirToIndex[weatherDir] = closestIdx;
