@@ -169,7 +169,7 @@ namespace MetaFOAM
                 var time = times[i];
                 var value = values[i];
                 Foamist inner = new Foamist();
-                inner.AddValue(time.ToString());
+                inner.AddValue(time.ToString(System.Globalization.CultureInfo.InvariantCulture));
                 inner.AddValue(value);
                 main.AddFoamanary(inner);
             }
@@ -202,12 +202,17 @@ namespace MetaFOAM
         }
 
 
+        /// <summary>One row a line, as the constructor reads them back.</summary>
         public override string GetRawContent()
         {
-            System.Text.StringBuilder sb = new System.Text.StringBuilder();
-            Util.PrintOFDictionaryNew(Foamonary, 0, false, ref sb);
-            return sb.ToString();
+            System.Text.StringBuilder sb = new System.Text.StringBuilder(" \n(\n");
+            foreach (object row in Foamonary.GetFoamonary(" ").content.Values)
+                sb.AppendLine(Row(row));
+            return sb.Append(");\n").ToString();
         }
+
+        private static string Row(object item) =>
+            item is Foamonary f ? "(" + string.Join(" ", f.content.Values.Select(Row)) + ")" : $"{item}";
 
         public void Clear()
         {

@@ -36,6 +36,11 @@ namespace MetaFOAM
             return new TextContainer(Address, GetRawContent());
         }
 
+        public override string GetRawContent()
+        {
+            return string.Concat(Foamonary.content.Values.Select(line => line + "\n"));
+        }
+
 
     }
 } //end namespace MetaFOAM

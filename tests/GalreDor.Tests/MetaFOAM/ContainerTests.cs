@@ -32,7 +32,7 @@ public class ContainerTests : IDisposable
         Util.Modify(text, "2", "echo c", false, out string log);
 
         Assert.StartsWith("REPLACED", log);
-        Assert.Contains("echo c", text.GetRawContent());
+        Assert.Equal("echo a\necho c\n", text.Copy().Copy().GetRawContent());
         Assert.Equal(["echo a", "echo c"], Util.DeSerialize(Json(text))!.GetValues());
     }
 
@@ -75,7 +75,8 @@ public class ContainerTests : IDisposable
 
         Util.Modify(probes, "probeLocations", vector, true, out _);
 
-        Assert.Equal("( ( 0 100 ) ( 3600 ( 1 2 3 ) ) );", Flat(list.GetRawContent()));
+        Assert.Equal(" \n(\n(0 100)\n(3600 (1 2 3))\n);\n", list.GetRawContent());
+        Assert.Equal(list.GetRawContent(), list.Copy().GetRawContent());
         Assert.Equal("probeLocations ( (1 2 3) ( 7 8 9 ) );", Flat(probes.GetRawContent()));
     }
 
