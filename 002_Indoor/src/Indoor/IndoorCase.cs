@@ -8,6 +8,7 @@ using GUI;
 
 namespace Indoor
 {
+#if !NO_INDOOR_CASE_CORE
   // This wrapper adapts the Rhino inputs to the Core case generator: supply and
   // exhaust openings are Breps (Rhino meshing), and momentum sinks map onto the
   // platform-neutral IndoorSink.
@@ -302,9 +303,10 @@ namespace Indoor
         var f = faces[i];
         triangles.Add(new int[] { f.A, f.B, f.C });
       }
-      return new STLMesh(StlFormat.Ascii, vertices, triangles);
+      return new STLMesh(StlFormat.ASCII, vertices, triangles);
     }
   }
+#endif
 
   // --------------------------------------------------------
   // IndoorMomentumSink — a Grasshopper-native momentum (drag) zone over a Rhino Box
