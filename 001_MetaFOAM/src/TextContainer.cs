@@ -31,11 +31,14 @@ namespace MetaFOAM
             }
         }
 
-        public Foamonary Foamonary { get; set; }
-
         public override FileContainer Copy()
         {
             return new TextContainer(Address, GetRawContent());
+        }
+
+        public override string GetRawContent()
+        {
+            return string.Concat(Foamonary.content.Values.Select(line => line + "\n"));
         }
 
 
