@@ -67,7 +67,7 @@ namespace FluidX3D
                 CaseRoot = caseRoot,
                 SetupPath = Path.Combine(caseRoot, "setup.cpp"),
                 DefinesPath = Path.Combine(caseRoot, "defines.hpp"),
-                ExportDirectory = Path.Combine(Path.GetDirectoryName(caseRoot), "VTK"),
+                ExportDirectory = Path.Combine(Path.GetDirectoryName(caseRoot)!, "VTK"),
                 ScriptsDirectory = Path.Combine(caseRoot, "scripts"),
                 ReadmePath = Path.Combine(caseRoot, "README.txt"),
             };
