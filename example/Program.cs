@@ -3,6 +3,7 @@
 
 return args.FirstOrDefault() switch
 {
+    "campus" => CampusCommand.Run(args[1..]),
     _ => Usage(),
 };
 
