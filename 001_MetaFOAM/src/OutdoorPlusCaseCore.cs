@@ -1048,7 +1048,7 @@ namespace MetaFOAM
             {
                 steps.Add(new OpenFoamStep(index++, "05_restoreBaseMesh", "05_restoreBaseMesh.txt", new List<string>
                 {
-                    "cp -r constant/polyMesh.bckp constant/polyMesh"
+                    "cp -r constant/polyMesh.bckp constant/polyMesh 2>&1 | tee 05_restoreBaseMesh.txt"
                 }));
             }
 

@@ -32,12 +32,15 @@ public class EngineTests : IDisposable
     private EngineRunContext Ctx() => new(_dir, OpenFoamInstallProfile.Umf);
 
     [Fact]
-    public void RunHeadlessRunsTheStepsInTheMountedCaseFolder()
+    public void RunHeadlessRunsAWrittenCampusCasesMeshingStepsInTheMountedCaseFolder()
     {
-        string caseDir = Directory.CreateDirectory(Path.Combine(_dir, "campus")).FullName;
+        MeshPrimitives.Box(new Aabb(new Vec3(0, 0, 0), new Vec3(10, 10, 12))).WriteASCIISTL(Path.Combine(_dir, "Building.stl"));
+        var campus = CampusDefaults.Build("campus", _dir, new double[6], false, name => new STLMesh(Path.Combine(_dir, name)), false);
+        campus.WriteCase();
+        string caseDir = campus.CaseDir;
         var ctx = new EngineRunContext(caseDir, OpenFoamInstallProfile.Umf) { MountDir = _dir };
         var engine = new DockerEngine();
-        var steps = SimpleWindSteps.GetMeshingSteps(2, parallel: true);
+        var steps = campus.GetMeshingSteps(parallel: true);
 
         string log = engine.RunHeadless(ctx, engine.GetEnvPreamble(ctx).Concat(steps.SelectMany(s => s.Commands)).ToList());
 
