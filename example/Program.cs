@@ -3,6 +3,7 @@
 
 return args.FirstOrDefault() switch
 {
+    "indoor-components" => GalreDor.Example.IndoorComponentsCommand.Run(args[1..]),
     _ => Usage(),
 };
 
