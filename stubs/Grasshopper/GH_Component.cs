@@ -42,8 +42,6 @@ public abstract class GH_Component
 
     public virtual void AddedToDocument(GH_Document document) { this.document = document; }
 
-    public GH_Document? OnPingDocument() => document;
-
     public void AddRuntimeMessage(GH_RuntimeMessageLevel level, string text) => messages.Add((level, text));
 
     public void ClearRuntimeMessages() => messages.Clear();

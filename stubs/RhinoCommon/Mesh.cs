@@ -134,8 +134,6 @@ public class MeshVertexNormalList
 
     internal MeshVertexNormalList(Mesh mesh) { this.mesh = mesh; }
 
-    public int Count => normals.Count;
-
     /// <summary>Each vertex normal as the unitized sum of its faces' area-weighted normals.</summary>
     public bool ComputeNormals()
     {

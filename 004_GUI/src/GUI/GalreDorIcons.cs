@@ -10,7 +10,7 @@ namespace GUI
         /// <summary>The shared icon for the name, or null when the set has none (the component then uses its own).</summary>
         public static Bitmap? For(string name)
         {
-            var stream = typeof(GalreDorIcons).Assembly.GetManifestResourceStream("GUI.src.Icons." + name + ".png");
+            var stream = typeof(GalreDorIcons).Assembly.GetManifestResourceStream("GUI.Icons." + name + ".png");
             return stream == null ? null : new Bitmap(stream);
         }
     }
