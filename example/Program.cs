@@ -4,6 +4,7 @@
 return args.FirstOrDefault() switch
 {
     "campus" => CampusCommand.Run(args[1..]),
+    "indoor-components" => GalreDor.Example.IndoorComponentsCommand.Run(args[1..]),
     _ => Usage(),
 };
 
