@@ -1,38 +1,37 @@
 using System.Globalization;
 using FluidX3D;
+using GalreDor.Example;
 using Grasshopper.Kernel;
-using Grasshopper.Kernel.Types;
 using MetaFOAM;
-using Rhino.Geometry;
 using Xunit;
 
 namespace GalreDor.Tests.FluidX3D;
 
 /// <summary>
-/// The FluidX3D plug-in's components wired as a user wires them: ABL Flow and Run Settings into FluidX3D Run,
-/// with the stand-in FluidX3D source tree (stubs/FluidX3D) as the Source Dir.
+/// The FluidX3D plug-in's components as the example drives them, wired as a user wires them: ABL Flow and
+/// Run Settings into FluidX3D Run, with the stand-in FluidX3D source tree (stubs/FluidX3D) as the Source Dir.
 /// </summary>
 public class FluidX3DRunTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("galredor-fx3d-").FullName;
-    private readonly AblFlowCMP _abl = new();
-    private readonly FluidX3DRunSettingsCMP _settings = new();
-    private readonly FluidX3DRunCMP _run = new();
+    private readonly GrasshopperHost _host = new();
+    private readonly GH_Component _abl, _settings, _run;
 
     public FluidX3DRunTests()
     {
+        _host.Load("FluidX3D");
+        (_abl, _settings, _run) = (_host.Place("ABL Flow"), _host.Place("FluidX3D Run Settings"), _host.Place("FluidX3D Run"));
         // A 10 x 10 x 20 m building standing on ground Z = 5.
-        Set(_run, "B", Brep.CreateFromBox(new Box(new BoundingBox(new Point3d(0, 0, 5), new Point3d(10, 10, 25)))));
+        Set(_run, "B", "0,0,5 10,10,25");
         Set(_run, "Dir", _dir);
         Set(_settings, "Z", 5.0);
         Set(_settings, "S", Path.Combine(RepoRoot(), "stubs", "FluidX3D"));
-        _run.Params.Input[2].AddSource(_settings.Params.Output[0]);
+        GrasshopperHost.Wire(_settings, "S", _run, "S");
     }
 
     public void Dispose() => Directory.Delete(_dir, true);
 
-    private static void Set(GH_Component c, string nick, params object[] values) =>
-        ((dynamic)c.Params.Input.First(p => p.NickName == nick)).SetPersistentData(values);
+    private static void Set(GH_Component c, string input, object value) => GrasshopperHost.Set(c, input, value);
 
     private static string RepoRoot()
     {
@@ -48,9 +47,9 @@ public class FluidX3DRunTests : IDisposable
     {
         Set(_settings, "M", 2000);
         Set(_settings, "I", true);
-        _settings.ComputeData();
+        _host.Solve();
 
-        var st = (FluidX3DRunSettings)((GH_ObjectWrapper)_settings.Params.Output[0].VolatileData[0]).Value!;
+        var st = Assert.IsType<FluidX3DRunSettings>(GrasshopperHost.Output(_settings, "S").Single());
         Assert.Equal("Interactive @ 2000MB", _settings.Message);
         Assert.Equal((2000, 360.0, 30.0, 5.0, true), (st.MemoryMb, st.SimSeconds, st.ExportIntervalSeconds, st.GroundZ, st.Interactive));
     }
@@ -61,14 +60,14 @@ public class FluidX3DRunTests : IDisposable
     public void PrepareWritesTheCaseFromBuildingsAndAbl(bool interactive)
     {
         Set(_abl, "U", 6.0);
-        Set(_abl, "D", new Vector3d(3, 4, 0));
+        Set(_abl, "D", "3,4,0");
         Set(_settings, "I", interactive);
-        _run.Params.Input[1].AddSource(_abl.Params.Output[0]);
+        GrasshopperHost.Wire(_abl, "ABL", _run, "ABL");
         Set(_run, "P", true);
-        _run.ComputeData();
+        _host.Solve();
 
         Assert.Equal("Prepared", _run.Message);
-        Assert.Equal(new[] { Path.Combine(_dir, "FluidX3D"), Path.Combine(_dir, "VTK") }, _run.Params.Output.Skip(1).Select(p => (string)p.VolatileData[0]));
+        Assert.Equal(new[] { Path.Combine(_dir, "FluidX3D"), Path.Combine(_dir, "VTK") }, new[] { "F", "C" }.Select(o => GrasshopperHost.Output(_run, o).Single()));
         Assert.Empty(_run.RuntimeMessages(GH_RuntimeMessageLevel.Error));
         Assert.Equal(false, ((dynamic)_run.Params.Input[4]).PersistentData[0]);
 
@@ -94,9 +93,9 @@ public class FluidX3DRunTests : IDisposable
     [Fact]
     public void RunLaunchesTheBuildInACopyOfTheSourceTree()
     {
-        _run.Params.Input[1].AddSource(_abl.Params.Output[0]);
+        GrasshopperHost.Wire(_abl, "ABL", _run, "ABL");
         Set(_run, "R", true);
-        _run.ComputeData();
+        _host.Solve();
 
         Assert.Equal("Launched", _run.Message);
         string log = Case("build/make.log");
@@ -112,7 +111,7 @@ public class FluidX3DRunTests : IDisposable
     public void RunWithoutAblIsAnError()
     {
         Set(_run, "P", true);
-        _run.ComputeData();
+        _host.Solve();
 
         Assert.Contains("Connect an 'ABL Flow' component (supplies reference speed, height, roughness and direction).", _run.RuntimeMessages(GH_RuntimeMessageLevel.Error));
         Assert.False(Directory.Exists(Case("")));
@@ -123,9 +122,9 @@ public class FluidX3DRunTests : IDisposable
     {
         string missing = Path.Combine(_dir, "no-source");
         Set(_settings, "S", missing);
-        _run.Params.Input[1].AddSource(_abl.Params.Output[0]);
+        GrasshopperHost.Wire(_abl, "ABL", _run, "ABL");
         Set(_run, "R", true);
-        _run.ComputeData();
+        _host.Solve();
 
         Assert.StartsWith("FluidX3D is not installed (looked in: " + missing + ")", Assert.Single(_run.RuntimeMessages(GH_RuntimeMessageLevel.Warning)));
         Assert.StartsWith("FluidX3D source not found in " + missing, Assert.Single(_run.RuntimeMessages(GH_RuntimeMessageLevel.Error)));
