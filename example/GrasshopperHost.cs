@@ -92,6 +92,7 @@ public sealed class GrasshopperHost
     {
         null => "null",
         string s => s,
+        bool => value.ToString()!,
         IFormattable f when value.GetType().IsPrimitive => f.ToString(null, CultureInfo.InvariantCulture),
         Point3d or Vector3d => value.ToString()!,
         BoundingBox b => $"[{b.Min} to {b.Max}]",
