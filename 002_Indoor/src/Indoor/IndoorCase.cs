@@ -8,7 +8,6 @@ using GUI;
 
 namespace Indoor
 {
-#if !NO_INDOOR_CASE_CORE
   // This wrapper adapts the Rhino inputs to the Core case generator: supply and
   // exhaust openings are Breps (Rhino meshing), and momentum sinks map onto the
   // platform-neutral IndoorSink.
@@ -306,7 +305,6 @@ namespace Indoor
       return new STLMesh(StlFormat.ASCII, vertices, triangles);
     }
   }
-#endif
 
   // --------------------------------------------------------
   // IndoorMomentumSink — a Grasshopper-native momentum (drag) zone over a Rhino Box

@@ -117,6 +117,7 @@ namespace Indoor.CMP
 
             var inlets = new List<Brep>();
             Vector3d? inletVelOverride = null;
+            double? inletTempC = null;
 
             foreach (var goo in inletGoos)
             {
@@ -127,6 +128,7 @@ namespace Indoor.CMP
                 {
                     inlets.Add(indoorIn.Surface);
                     inletVelOverride ??= indoorIn.Velocity;
+                    inletTempC ??= indoorIn.TemperatureC;
                     continue;
                 }
 
@@ -217,6 +219,10 @@ namespace Indoor.CMP
                 new Address(TopFolder.Zero, "U"),
                 new EntryKey("boundaryField", "inlet", "value"),
                 FormattableString.Invariant($"uniform ({inletVel.X} {inletVel.Y} {inletVel.Z})")));
+            // The Indoor Inlet's temperature (°C) goes to the inlet of the T field, when the case has one.
+            if (inletTempC.HasValue && (wallTempOpt.HasValue || scalarSources.Exists(s => s.Field == "T")))
+                extra.AddEntry(new Entry(new Address(TopFolder.Zero, "T"), new EntryKey("boundaryField", "inlet", "value"),
+                    FormattableString.Invariant($"uniform {inletTempC.Value + 273.15}")));
 
             IndoorCase ic;
             try
