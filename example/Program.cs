@@ -5,6 +5,7 @@ return args.FirstOrDefault() switch
 {
     "campus" => CampusCommand.Run(args[1..]),
     "indoor-components" => GalreDor.Example.IndoorComponentsCommand.Run(args[1..]),
+    "indoor" => GalreDor.Example.IndoorCommand.Run(args[1..]),
     _ => Usage(),
 };
 

@@ -1,52 +1,50 @@
+using GalreDor.Example;
 using Grasshopper.Kernel;
-using Indoor.CMP;
-using Rhino.Geometry;
 using Xunit;
 
 namespace GalreDor.Tests.Indoor;
 
-/// <summary>Job 1: Indoor Case wired as a user wires it, solved through the Grasshopper stand-in.</summary>
+/// <summary>Job 1: the Indoor Case as the example drives it: loaded, placed, wired, Write or Clear clicked, solved.</summary>
 public class IndoorCaseTests : IDisposable
 {
     private readonly string dir = Path.Combine(Path.GetTempPath(), "indoorcase-" + Guid.NewGuid().ToString("N"));
-    private readonly IndoorCaseCMP indoorCase = new();
+    private readonly GrasshopperHost host = new();
+    private readonly GH_Component indoorCase;
+
+    public IndoorCaseTests()
+    {
+        host.Load("Indoor");
+        indoorCase = host.Place("Indoor Case");
+    }
 
     public void Dispose()
     {
         if (Directory.Exists(dir)) Directory.Delete(dir, true);
     }
 
-    private static void Set(GH_Component c, int input, params object[] values) =>
-        ((dynamic)c.Params.Input[input]).SetPersistentData(values);
-
-    private static Brep Box(double x0, double y0, double z0, double x1, double y1, double z1) =>
-        Brep.CreateFromBox(new Box(new BoundingBox(new Point3d(x0, y0, z0), new Point3d(x1, y1, z1))));
-
-    /// <summary>A 0.5 m square opening on the wall x = <paramref name="x"/>, its normal along +X.</summary>
-    private static Brep Opening(double x) => Brep.CreateFromCornerPoints(
-        new Point3d(x, 1, 1), new Point3d(x, 1.5, 1), new Point3d(x, 1.5, 1.5), new Point3d(x, 1, 1.5), 1e-6)!;
+    /// <summary>Places a component with its inputs set and wires its first output into an Indoor Case input.</summary>
+    private void Feed(string component, string input, params (string Input, string Value)[] inputs)
+    {
+        var c = host.Place(component);
+        foreach (var (name, value) in inputs) GrasshopperHost.Set(c, name, value);
+        GrasshopperHost.Wire(c, c.Params.Output[0].NickName, indoorCase, input);
+    }
 
     /// <summary>Wires a 4 x 3 x 2.5 m room, an Indoor Inlet (0.5 m/s, 18 °C) and an Indoor Outlet, each unless left out.</summary>
     private void Wire(bool room = true, bool inlet = true, bool outlet = true)
     {
-        Set(indoorCase, 0, "office");
-        Set(indoorCase, 1, dir);
-        if (room) Set(indoorCase, 2, Box(0, 0, 0, 4, 3, 2.5));
-        Set(indoorCase, 3, 0.25);
-        var inletCmp = new IndoorInletCMP();
-        Set(inletCmp, 0, Opening(0));
-        Set(inletCmp, 2, 18.0);
-        var outletCmp = new IndoorOutletCMP();
-        Set(outletCmp, 0, Opening(4));
-        if (inlet) indoorCase.Params.Input[4].AddSource(inletCmp.Params.Output[0]);
-        if (outlet) indoorCase.Params.Input[5].AddSource(outletCmp.Params.Output[0]);
+        GrasshopperHost.Set(indoorCase, "Name", "office");
+        GrasshopperHost.Set(indoorCase, "Dir", dir);
+        if (room) GrasshopperHost.Set(indoorCase, "R", "0,0,0 4,3,2.5");
+        if (inlet) Feed("Indoor Inlet", "I", ("S", "0,1,1 0,1.5,1 0,1.5,1.5 0,1,1.5"), ("T", "18"));
+        if (outlet) Feed("Indoor Outlet", "O", ("S", "4,1,1 4,1.5,1 4,1.5,1.5 4,1,1.5"));
     }
 
-    private string Solve(int toggle)
+    private string Click(string toggle)
     {
-        Set(indoorCase, toggle, true);
-        indoorCase.ComputeData();
-        return (string)indoorCase.Params.Output[1].VolatileData.Single();
+        GrasshopperHost.Set(indoorCase, toggle, true);
+        host.Solve();
+        return (string)GrasshopperHost.Output(indoorCase, "L").Single()!;
     }
 
     private string Read(params string[] path) => File.ReadAllText(Path.Combine(new[] { dir, "office" }.Concat(path).ToArray()));
@@ -55,17 +53,11 @@ public class IndoorCaseTests : IDisposable
     public void WriteBuildsTheCaseFromRoomOpeningsSinkSourceAndWallTemperature()
     {
         Wire();
-        var sink = new IndoorSinkCMP();
-        Set(sink, 0, new Box(new BoundingBox(new Point3d(1, 1, 0), new Point3d(2, 2, 1))));
-        indoorCase.Params.Input[7].AddSource(sink.Params.Output[0]);
-        var co2 = new CO2EmitterCMP();
-        Set(co2, 0, new Box(new BoundingBox(new Point3d(2.5, 1, 0.5), new Point3d(3, 1.5, 1))));
-        indoorCase.Params.Input[8].AddSource(co2.Params.Output[0]);
-        var wall = new IndoorWallCMP();
-        Set(wall, 0, 22.0);
-        indoorCase.Params.Input[9].AddSource(wall.Params.Output[0]);
+        Feed("Indoor Sink", "S", ("Z", "1,1,0 2,2,1"));
+        Feed("CO2 Emitter", "Src", ("Z", "2.5,1,0.5 3,1.5,1"));
+        Feed("Indoor Wall", "WT", ("T", "22"));
 
-        string log = Solve(10);
+        string log = Click("W");
 
         Assert.Empty(indoorCase.RuntimeMessages(GH_RuntimeMessageLevel.Error));
         Assert.Contains("'fvModels' was written", log);
@@ -93,7 +85,8 @@ public class IndoorCaseTests : IDisposable
     public void MissingRoomInletOrOutletIsAnError(bool room, bool inlet, bool outlet, string error)
     {
         Wire(room, inlet, outlet);
-        indoorCase.ComputeData();
+        GrasshopperHost.Set(indoorCase, "W", true);
+        host.Solve();
 
         Assert.Equal(error, Assert.Single(indoorCase.RuntimeMessages(GH_RuntimeMessageLevel.Error)));
         Assert.False(Directory.Exists(dir));
@@ -103,10 +96,10 @@ public class IndoorCaseTests : IDisposable
     public void ClearDeletesTheWrittenCase()
     {
         Wire();
-        Solve(10);
+        Click("W");
         Assert.True(File.Exists(Path.Combine(dir, "office", "system", "controlDict")));
 
-        Assert.Equal("Case folder cleared.", Solve(11));
+        Assert.Equal("Case folder cleared.", Click("X"));
         Assert.Equal("Cleared", indoorCase.Message);
         Assert.False(Directory.Exists(Path.Combine(dir, "office")));
     }
