@@ -26,7 +26,7 @@ namespace Indoor
       IReadOnlyList<IndoorScalarSource>? scalarSources = null,
       double? wallTemperature = null)
       : this(
-          name, workDir, room, cellSize, setting, sinks, momentumSources, scalarSources, wallTemperature,
+          name, workDir, room, cellSize > 0 ? cellSize : 0.25, setting, sinks, momentumSources, scalarSources, wallTemperature,
           BuildGeometry(room, cellSize > 0 ? cellSize : 0.25, inletSurfaces, outletSurfaces))
     {
     }

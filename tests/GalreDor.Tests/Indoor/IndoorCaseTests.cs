@@ -78,6 +78,17 @@ public class IndoorCaseTests : IDisposable
         Assert.False(File.Exists(Path.Combine(dir, "office", "0", "viral")));
     }
 
+    [Fact]
+    public void ACellSizeOfZeroMeshesTheBackgroundAtTheDefaultQuarterMetre()
+    {
+        Wire();
+        GrasshopperHost.Set(indoorCase, "C", "0");
+
+        Click("W");
+
+        Assert.Matches(@"\(\s+18\s+14\s+12\s+\)", Read("system", "blockMeshDict"));
+    }
+
     [Theory]
     [InlineData(false, true, true, "A valid closed Room Brep is required.")]
     [InlineData(true, false, true, "At least one Inlet (Brep or Indoor Inlet) is required.")]
