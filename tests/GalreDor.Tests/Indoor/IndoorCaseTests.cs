@@ -79,6 +79,19 @@ public class IndoorCaseTests : IDisposable
     }
 
     [Fact]
+    public void AnInletDrawnFacingOutStillBlowsIntoTheRoom()
+    {
+        GrasshopperHost.Set(indoorCase, "R", "0,0,0 4,3,2.5");
+        GrasshopperHost.Set(indoorCase, "Dir", dir);
+        Feed("Indoor Inlet", "I", ("S", "0,1,1.5 0,1.5,1.5 0,1.5,1 0,1,1"));
+        Feed("Indoor Outlet", "O", ("S", "4,1,1 4,1.5,1 4,1.5,1.5 4,1,1.5"));
+
+        Click("W");
+
+        Assert.Matches(@"inlet\s+\{\s+type\s+fixedValue;\s+value\s+uniform \(0\.5 -?0 -?0\);", File.ReadAllText(Directory.GetFiles(dir, "U", SearchOption.AllDirectories).Single()));
+    }
+
+    [Fact]
     public void ACellSizeOfZeroMeshesTheBackgroundAtTheDefaultQuarterMetre()
     {
         Wire();

@@ -146,7 +146,7 @@ namespace Indoor.CMP
             Vector3d inletVel;
             if (inletVelOverride.HasValue)
             {
-                inletVel = inletVelOverride.Value;
+                inletVel = ComputeInletNormal(inlets[0], room) * inletVelOverride.Value.Length;
             }
             else
             {
