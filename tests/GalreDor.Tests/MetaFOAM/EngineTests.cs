@@ -89,6 +89,17 @@ public class EngineTests : IDisposable
     }
 
     [Fact]
+    public void AStreamedRunHandsOnEachLineAndStopsWhenCancelled()
+    {
+        var lines = new List<string>();
+        using var cancel = new CancellationTokenSource();
+        var psi = new ProcessStartInfo("bash", ["-c", "echo one; sleep 30"]);
+
+        Assert.Throws<OperationCanceledException>(() => new ProcessCommandExecutor().Execute(psi, 1, cancel.Token, line => { lines.Add(line); cancel.Cancel(); }));
+        Assert.Equal(["one"], lines);
+    }
+
+    [Fact]
     public void DockerRunScriptRunsTheCommandsInTheImageEnvironment()
     {
         var ctx = new EngineRunContext(_dir, OpenFoamInstallProfile.SimpleWind);
