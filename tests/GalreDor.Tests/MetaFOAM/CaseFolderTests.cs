@@ -14,20 +14,8 @@ sealed class ContainersCase : Case
     protected override string? ParaviewStateResourceName => "MetaFOAM.Resources.none.pvsm";
 }
 
-public sealed class CaseFolderTests : IDisposable
+public sealed class CaseFolderTests : TempFolder
 {
-    readonly string _dir = Directory.CreateTempSubdirectory("galredor").FullName;
-
-    public void Dispose() => Directory.Delete(_dir, true);
-
-    string Put(string relative, string text)
-    {
-        var path = Path.Combine(_dir, relative);
-        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        File.WriteAllText(path, text);
-        return path;
-    }
-
     [Fact]
     public void CaseFolderReadsIntoContainersAndDictionariesWriteBack()
     {

@@ -3,12 +3,8 @@ using Xunit;
 
 namespace GalreDor.Tests.MetaFOAM;
 
-public sealed class GracefulStopTests : IDisposable
+public sealed class GracefulStopTests : TempFolder
 {
-    readonly string _dir = Directory.CreateTempSubdirectory("galredor").FullName;
-
-    public void Dispose() => Directory.Delete(_dir, true);
-
     [Fact]
     public void StopAtIsRewrittenToWriteNowOnce()
     {

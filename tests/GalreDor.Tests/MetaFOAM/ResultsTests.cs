@@ -4,20 +4,8 @@ using Xunit;
 
 namespace GalreDor.Tests.MetaFOAM;
 
-public sealed class ResultsTests : IDisposable
+public sealed class ResultsTests : TempFolder
 {
-    readonly string _dir = Directory.CreateTempSubdirectory("galredor").FullName;
-
-    public void Dispose() => Directory.Delete(_dir, true);
-
-    string Put(string relative, string text)
-    {
-        var path = Path.Combine(_dir, relative);
-        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        File.WriteAllText(path, text);
-        return path;
-    }
-
     [Fact]
     public void ProbeHistoryIsMergedAcrossRestartFolders()
     {
