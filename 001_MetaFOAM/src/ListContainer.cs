@@ -205,7 +205,7 @@ namespace MetaFOAM
         /// <summary>One row a line, as the constructor reads them back.</summary>
         public override string GetRawContent()
         {
-            System.Text.StringBuilder sb = new System.Text.StringBuilder(" \n(\n");
+            System.Text.StringBuilder sb = new System.Text.StringBuilder("(\n");
             foreach (object row in Foamonary.GetFoamonary(" ").content.Values)
                 sb.AppendLine(Row(row));
             return sb.Append(");\n").ToString();

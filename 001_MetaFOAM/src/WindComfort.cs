@@ -77,7 +77,7 @@ public static class WindComfort
         new(1, 1.8, Pct(2.0), "Sitting Long",        "A", ComfortOperator.Smaller),
         new(2, 3.6, Pct(2.0), "Sitting Short",       "B", ComfortOperator.Smaller),
         new(3, 5.3, Pct(2.0), "Walking Leisurely",   "C", ComfortOperator.Smaller),
-        new(4, 7.6, Pct(5.0), "Walking Fast",        "D", ComfortOperator.GreaterOrEqual),
+        new(4, 7.6, Pct(5.0), "Walking Fast",        "D", ComfortOperator.Smaller),
         new(5, 7.6, Pct(2.0), "Uncomfortable",       "E", ComfortOperator.GreaterOrEqual),
     ];
 
@@ -173,15 +173,15 @@ public static class WindComfort
             {
                 // ??= keeps only the first satisfied Smaller row. Example, LawsonGeneral over 1000
                 // hours with 30 hours above 1.8 and 10 above 3.6: row A allows fewer than 20 and
-                // fails, row B passes and is kept, row C also passes but is ignored, and rows D
-                // and E fail, so B is returned.
+                // fails, row B passes and is kept, rows C and D also pass but are ignored, and
+                // row E fails, so B is returned.
                 chosenSmaller ??= th;
             }
             else
             {
                 // Plain assignment lets each later satisfied row replace the earlier one; if
-                // instead 60 of the 1000 hours exceed 7.6, rows D (needs 50) and E (needs 20) both
-                // pass and E is returned regardless of any Smaller match.
+                // instead 60 of the 1000 hours exceed 7.6, row E (needs 20) passes and is
+                // returned regardless of any Smaller match.
                 chosenGreaterOrEqual = th;
             }
         }

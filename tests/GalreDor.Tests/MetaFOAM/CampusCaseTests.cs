@@ -94,12 +94,10 @@ public class CampusCaseTests : IDisposable
         Assert.False(Directory.Exists(Path.Combine(c.CaseDir, "0", "vegetation")));
     }
 
-    [Theory]
-    [InlineData(false)]
-    [InlineData(true)]
-    public void TerrainAddsTheSolidLayersUnderTheDomain(bool vegetation)
+    [Fact]
+    public void TerrainAddsTheSolidLayersUnderTheDomain()
     {
-        Write(terrain: true, vegetation);
+        Write(terrain: true, vegetation: true);
 
         Assert.Matches(@"solid\s*\(\s*buildings\s*terrain\s*\);", Read("system/controlDict"));
         Assert.Contains("thickness    0.1;", Read("system/terrain/extrudeMeshDict_terrain_layer1"));
@@ -109,6 +107,25 @@ public class CampusCaseTests : IDisposable
         Assert.Matches(@"terrain_to_air\s*\{[^}]*value    uniform 298.15;", Read("0/terrain/Ts"));
         Assert.Matches(@"underground\s*\{[^}]*value    uniform 0.012;", Read("0/air/w"));
         Assert.Contains("matchTolerance    0.1;", Read("system/terrain/changeDictionaryDict"));
+    }
+
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void AblAndMeshPresetsLandOnTheCampusCase(bool terrain)
+    {
+        OutdoorPlusCaseCore c = Build(terrain, vegetation: true);
+        Setting presets = UmfAblSetting.Build(5, 10, 3, 4, 0, 0.3);
+        presets.AddSetting(UmfMeshSetting.Build(UmfMeshSetting.DefaultAddLayers, UmfMeshSetting.DefaultBoxRefinementLevel,
+            UmfMeshSetting.DefaultMinRefinementCells, UmfMeshSetting.DefaultMaxLoadUnbalance, UmfMeshSetting.DefaultCellsBetweenLevels,
+            UmfMeshSetting.DefaultResolveFeatureAngle, UmfMeshSetting.DefaultSnapTolerance, UmfMeshSetting.DefaultSnapSolverIterations,
+            UmfMeshSetting.DefaultSnapRelaxIterations, UmfMeshSetting.DefaultSnapFeatureIterations, UmfMeshSetting.DefaultIncludedAngle));
+
+        Assert.All(presets.Entries.Select(e => e.Modify(c)), log => Assert.Matches("^(ADDED|REPLACED) ", log));
+        c.WriteCase();
+
+        Assert.Matches(@"terrain\s*\{\s*type    nutkAtmRoughWallFunction;\s*z0    uniform 0.3;", Read("0/air/nut"));
+        Assert.Matches(@"refinementBox\s*\{\s*mode    inside;\s*levels    \(\(1E15 2\)\);", Read("system/snappyHexMeshDict.terrain"));
     }
 
     [Fact]

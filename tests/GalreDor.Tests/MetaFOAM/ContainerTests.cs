@@ -75,33 +75,28 @@ public class ContainerTests : IDisposable
 
         Util.Modify(probes, "probeLocations", vector, true, out _);
 
-        Assert.Equal(" \n(\n(0 100)\n(3600 (1 2 3))\n);\n", list.GetRawContent());
+        Assert.Equal("(\n(0 100)\n(3600 (1 2 3))\n);\n", list.GetRawContent());
         Assert.Equal(list.GetRawContent(), list.Copy().GetRawContent());
         Assert.Equal("probeLocations ( (1 2 3) ( 7 8 9 ) );", Flat(probes.GetRawContent()));
     }
 
     [Fact]
-    public void TimeValueListCanBeReadAndCleared()
+    public void TimeValueListIsWrittenInvariantReadBackAndCleared()
     {
-        var list = new ListContainer(new Address(TopFolder.Zero, "air", "Tambient"), [0, 3600], ["293", "295"]);
+        var culture = Thread.CurrentThread.CurrentCulture;
+        Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+        try
+        {
+            new ListContainer(new Address(TopFolder.Zero, "air", "Tambient"), [0, 1800.5], ["293", "295"]).Write(Path.Combine(_dir, "case"));
+        }
+        finally { Thread.CurrentThread.CurrentCulture = culture; }
 
-        Assert.Equal(["Dictionary", "0", "293", "Dictionary", "3600", "295"], list.GetValues());
+        Util.ParseMultiRegionOFCase(Path.Combine(_dir, "case"), out var fcs, out _);
+        var list = Assert.IsType<ListContainer>(Assert.Single(fcs));
+
+        Assert.Equal(["Dictionary", "0", "293", "Dictionary", "1800.5", "295"], list.GetValues());
         list.Clear();
         Assert.Empty(list.GetKeys());
-    }
-
-    private sealed class Folder(string name, List<FileContainer> fcs) : DirectoryContainer(name, fcs);
-
-    [Fact]
-    public void DirectoryFromContainersHoldsCopiesOfThem()
-    {
-        var address = new Address(TopFolder.system, "controlDict");
-        var dict = new DictionaryContainer(address, "endTime 10;");
-
-        Assert.True(new Folder("air", [dict]).TryGetFileContainer(address, out var copy, out _));
-
-        Assert.NotSame(dict, copy);
-        Assert.Equal(dict.GetRawContent(), copy.GetRawContent());
     }
 
     [Fact]

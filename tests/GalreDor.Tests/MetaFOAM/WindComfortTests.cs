@@ -29,6 +29,7 @@ public class WindComfortTests
 
     [Theory]
     [InlineData(WindComfortMetric.LawsonGeneral, 0, "A")]
+    [InlineData(WindComfortMetric.LawsonGeneral, 6, "D")]
     [InlineData(WindComfortMetric.LawsonGeneral, 8, "E")]
     [InlineData(WindComfortMetric.LawsonLDDC, 8, "D")]
     [InlineData(WindComfortMetric.Lawson2001, 8, "C")]
