@@ -2,8 +2,6 @@ namespace MetaFOAM;
 
 /// <summary>
 /// One numbered OpenFOAM step: its shell commands and the log file they tee into.
-/// <see cref="WaitForSuccess"/> marks a stop-and-check point: the run halts there until
-/// <see cref="ExpectedOutputFile"/> (under constant/triSurface) exists on the host.
 /// </summary>
 public sealed class OpenFoamStep
 {

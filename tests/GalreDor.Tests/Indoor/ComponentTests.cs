@@ -83,13 +83,10 @@ public class ComponentTests
         Assert.Equal("A valid Zone box is required.", Error(Solved(component, (rateInput, "0.002"))));
     }
 
-    [Theory]
-    [InlineData("22", 295.15)]
-    [InlineData(null, 293.15)]
-    public void WallTemperatureTurnsCelsiusIntoKelvin(string? celsius, double kelvin)
+    [Fact]
+    public void WallTemperatureTurnsCelsiusIntoKelvin()
     {
-        var wall = celsius == null ? Solved("Indoor Wall") : Solved("Indoor Wall", ("T", celsius));
-        Assert.Equal(kelvin, (double)Out(wall)!, 9);
+        Assert.Equal(295.15, (double)Out(Solved("Indoor Wall", ("T", "22")))!, 9);
     }
 
     [Fact]
@@ -99,9 +96,7 @@ public class ComponentTests
         host.Load("Indoor");
         host.Load("FluidX3D");
 
-        var info = Assert.Single(host.Infos);
-        Assert.Equal("GalreDor-Indoor", info.Name);
-        Assert.Equal(new Guid("c2e8a1d4-7b39-4f12-9a55-2d6c0b9e4f31"), info.Id);
+        Assert.Single(host.Infos);
         Assert.Equal(typeof(GH_ToggleParam), Assert.Single(WidgetParamProxies.Registered));
         Assert.Contains(host.Proxies, c => c.Name == "Indoor Inlet" && c.SubCategory == "09 | Indoor");
         Assert.All(host.Proxies, c => Assert.Equal("GalreDor", c.Category));

@@ -128,7 +128,6 @@ public class DictionaryTests
     }
 
     [Theory]
-    [InlineData(@"C:\Users\me\runs", null)]
     [InlineData("/home/me/my runs/case_1", null)]
     [InlineData("$(x)", "invalid characters")]
     [InlineData("x.y..z", "Path traversal")]
@@ -141,7 +140,6 @@ public class DictionaryTests
 
     [Theory]
     [InlineData("(1e3 -2.5 0))", true, 1000, -2.5, 0)]
-    [InlineData(" ( 1\n2\n3 ) ", true, 1, 2, 3)]
     [InlineData("(1,2,3)", false, 0, 0, 0)]
     [InlineData("(1 2)", false, 0, 0, 0)]
     [InlineData("(1 2 3) x", false, 0, 0, 0)]

@@ -45,7 +45,7 @@ public sealed class ResultsTests : TempFolder
     [InlineData("1 (1 2)", "Vector parsing failed")]
     [InlineData("1 (1 2 3", "Vector parsing failed")]
     [InlineData("12", "could not be parsed")]
-    [InlineData("1 abc", "")]
+    [InlineData("1 abc", "'abc'")]
     public void MalformedProbeRowThrows(string row, string message)
     {
         var file = Put("probe", "# header\n" + row + "\n");
@@ -96,13 +96,14 @@ public sealed class ResultsTests : TempFolder
         Assert.False(PolyMeshInfo.TryReadCellCount(_dir, out _, "veg"));
         Assert.False(PolyMeshInfo.TryReadCellCount(_dir, out _, "terrain"));
 
-        int cores = Environment.ProcessorCount;
-        Assert.Equal(DecompositionAdvisor.SuggestCpus(120000, cores), DecompositionAdvisor.AutoCpusFor(_dir));
-        Assert.Equal(Math.Max(1, cores - 1), DecompositionAdvisor.AutoCpusFor(_dir, "veg"));
-        Assert.Equal(DecompositionAdvisor.SuggestMeshingCpus(120000, cores), DecompositionAdvisor.AutoMeshingCpusFor(_dir, 5_000_000));
+        // test.runsettings sets DOTNET_PROCESSOR_COUNT=8 for the test host: 7 usable cores.
+        Assert.Equal(8, Environment.ProcessorCount);
+        Assert.Equal(3, DecompositionAdvisor.AutoCpusFor(_dir));
+        Assert.Equal(7, DecompositionAdvisor.AutoCpusFor(_dir, "veg"));
+        Assert.Equal(2, DecompositionAdvisor.AutoMeshingCpusFor(_dir, 5_000_000));
         var empty = Path.Combine(_dir, "empty");
-        Assert.Equal(DecompositionAdvisor.SuggestMeshingCpus(5_000_000, cores), DecompositionAdvisor.AutoMeshingCpusFor(empty, 5_000_000));
-        Assert.Equal(Math.Max(1, cores - 1), DecompositionAdvisor.AutoMeshingCpusFor(empty));
+        Assert.Equal(3, DecompositionAdvisor.AutoMeshingCpusFor(empty, 250_000));
+        Assert.Equal(7, DecompositionAdvisor.AutoMeshingCpusFor(empty));
     }
 
     [Theory]

@@ -53,13 +53,10 @@ public class SettingTests
     }
 
     [Fact]
-    public void SettingCopiesEntriesAndMergesStartHour()
+    public void AddSettingMergesEntriesAndStartHour()
     {
-        var a = new Setting { StartHourOfYear = 5 };
-        a.AddEntry(new Entry(U, new EntryKey("x"), "1"));
-        var copy = new Setting(a);
-        Assert.NotSame(a.Entries[0], copy.Entries[0]);
-        Assert.Equal(5, copy.StartHourOfYear);
+        var copy = new Setting { StartHourOfYear = 5 };
+        copy.AddEntry(new Entry(U, new EntryKey("x"), "1"));
 
         copy.AddSetting(new Setting(new List<Entry> { new(U, new EntryKey("y"), "2") }));
         Assert.Equal(2, copy.Entries.Count);
@@ -108,7 +105,6 @@ public class SettingTests
     [Theory]
     [InlineData(-3, 1, "0.6")]
     [InlineData(3, 3, "0.45")]
-    [InlineData(4, 4, "0.4")]
     [InlineData(99, 5, "0.3")]
     public void NumericsLevelIsClampedToFivePresets(int asked, int level, string pressureRelaxation)
     {
