@@ -57,7 +57,8 @@ namespace FluidX3D
 
         /// <summary>
         /// Writes the case into <paramref name="caseRoot"/> (VTK goes to the sibling "VTK" folder).
-        /// The buildings keep their relative positions, stand on the ground and are centred in plan.
+        /// The buildings keep their relative positions and stand on the ground, where WindDomain's rule puts them:
+        /// 5 H (H = their height) from the upstream side along the flow's dominant horizontal axis, centred across it.
         /// </summary>
         public static FluidX3DAblPrepareResult Prepare(FluidX3DAblSettings s, string caseRoot, string sourceDirectory)
         {
@@ -86,8 +87,11 @@ namespace FluidX3D
                 if (Path.GetFullPath(f) != dst) File.Copy(f, dst, true);
                 stls.Add((dst, Aabb.FromMesh(new STLMesh(dst))));
             }
-            double cx = stls.Count == 0 ? 0 : (stls.Min(b => b.Box.Min.X) + stls.Max(b => b.Box.Max.X)) / 2;
-            double cy = stls.Count == 0 ? 0 : (stls.Min(b => b.Box.Min.Y) + stls.Max(b => b.Box.Max.Y)) / 2;
+            var cloud = Aabb.FromPoints(stls.SelectMany(b => new[] { b.Box.Min, b.Box.Max }));
+            bool alongY = Math.Abs(s.FlowDirectionY) > Math.Abs(s.FlowDirectionX);
+            double d = alongY ? s.FlowDirectionY : s.FlowDirectionX, gap = 5 * cloud.Size.Z; // the domain's corner in world (ox, oy)
+            double ox = alongY ? cloud.Center.X - s.DomainLx / 2 : d >= 0 ? cloud.Min.X - gap : cloud.Max.X + gap - s.DomainLx;
+            double oy = !alongY ? cloud.Center.Y - s.DomainLy / 2 : d >= 0 ? cloud.Min.Y - gap : cloud.Max.Y + gap - s.DomainLy;
 
             string F(double v) => v.ToString("0.0#########", CultureInfo.InvariantCulture) + "f";
             string P(string path) => path.Replace('\\', '/');
@@ -111,7 +115,7 @@ namespace FluidX3D
                 .AppendLine("\tLBM lbm(lbm_N, units.nu(si_nu));");
             foreach (var (path, b) in stls)
             {
-                double x = s.DomainLx / 2 + (b.Min.X + b.Max.X) / 2 - cx, y = s.DomainLy / 2 + (b.Min.Y + b.Max.Y) / 2 - cy, z = (b.Min.Z + b.Max.Z) / 2;
+                double x = (b.Min.X + b.Max.X) / 2 - ox, y = (b.Min.Y + b.Max.Y) / 2 - oy, z = (b.Min.Z + b.Max.Z) / 2;
                 double size = Math.Max(b.Size.X, Math.Max(b.Size.Y, b.Size.Z));
                 cpp.AppendLine($"\tlbm.voxelize_stl(\"{P(path)}\", float3({F(x)}/dx, {F(y)}/dx, 0.5f+{F(z)}/dx), float3x3(float3(0.0f, 0.0f, 1.0f), 0.0f), {F(size)}/dx);");
             }

@@ -48,10 +48,15 @@ namespace FluidX3D
                 Uref = uref, Zref = zref, Z0 = z0, MemoryMb = st.MemoryMb, SimSeconds = st.SimSeconds,
                 ExportIntervalSeconds = st.ExportIntervalSeconds, Interactive = st.Interactive
             };
-            var domain = WindDomain.BoxFromBuildings(Aabb.FromMesh(stl)).Size;
-            if (domain.Z > 0) { s.DomainLx = domain.X; s.DomainLy = domain.Y; s.DomainLz = domain.Z; }
             double len = Math.Sqrt(flowX * flowX + flowY * flowY);
             if (len > 0) { s.FlowDirectionX = flowX / len; s.FlowDirectionY = flowY / len; }
+            // WindDomain's rule is written for a flow along +X: lay it along the flow's dominant horizontal axis
+            // (the sign only decides the upstream side, where Prepare puts the buildings).
+            bool alongY = Math.Abs(s.FlowDirectionY) > Math.Abs(s.FlowDirectionX);
+            Vec3 Turn(Vec3 p) => alongY ? new Vec3(p.Y, p.X, p.Z) : p;
+            var cloud = Aabb.FromMesh(stl);
+            var domain = Turn(WindDomain.BoxFromBuildings(new Aabb(Turn(cloud.Min), Turn(cloud.Max))).Size);
+            if (domain.Z > 0) { s.DomainLx = domain.X; s.DomainLy = domain.Y; s.DomainLz = domain.Z; }
             s.BuildingStlFiles.Add(stlPath);
 
             var r = FluidX3DAblWorkflow.Prepare(s, result.CaseRoot, src);

@@ -55,12 +55,12 @@ public class FluidX3DRunTests : IDisposable
     }
 
     [Theory]
-    [InlineData(false)]
-    [InlineData(true)]
-    public void PrepareWritesTheCaseFromBuildingsAndAbl(bool interactive)
+    [InlineData(false, 4, 105)]
+    [InlineData(true, -4, 305)]
+    public void PrepareWritesTheCaseFromBuildingsAndAbl(bool interactive, int dy, int y)
     {
         Set(_abl, "U", 6.0);
-        Set(_abl, "D", "3,4,0");
+        Set(_abl, "D", $"3,{dy},0");
         Set(_settings, "I", interactive);
         GrasshopperHost.Wire(_abl, "ABL", _run, "ABL");
         Set(_run, "P", true);
@@ -72,15 +72,15 @@ public class FluidX3DRunTests : IDisposable
         Assert.Equal(false, ((dynamic)_run.Params.Input[4]).PersistentData[0]);
 
         string setup = File.ReadAllText(Case("setup.cpp"));
-        // Domain around the 20 m tall building: 5 H upstream, 15 H downstream, 5 H each side, 6 H above.
-        Assert.Contains("si_Lx = 410.0f, si_Ly = 210.0f, si_Lz = 140.0f", setup);
+        // Domain around the 20 m tall building, along the flow's dominant axis (Y): 5 H upstream, 15 H downstream, 5 H each side, 6 H above.
+        Assert.Contains("si_Lx = 210.0f, si_Ly = 410.0f, si_Lz = 140.0f", setup);
         Assert.Contains("si_u = 6.0f, si_zref = 10.0f, si_z0 = 0.1f", setup);
-        Assert.Contains("fx = 0.6f, fy = 0.8f", setup);
+        Assert.Contains(string.Format(CultureInfo.InvariantCulture, "fx = 0.6f, fy = {0:0.0}f", dy / 5.0), setup);
         double U(double z) => 6.0 * Math.Log((z + 0.1) / 0.1) / Math.Log(10.1 / 0.1);
         Assert.Contains(string.Format(CultureInfo.InvariantCulture, "z = 5 m: {0:0.###}, z = 10 m: 6, z = 20 m: {1:0.###}, z = 140 m: {2:0.###}", U(5), U(20), U(140)), setup);
         Assert.Contains("resolution(float3(si_Lx, si_Ly, si_Lz), 1000u)", setup);
-        // The building stands on the ground (Ground Z = 5), centred in plan.
-        Assert.Contains("float3(205.0f/dx, 105.0f/dx, 0.5f+10.0f/dx)", setup);
+        // The building stands on the ground (Ground Z = 5), 5 H from the upstream side (y = 0 for +Y, y = 410 for -Y).
+        Assert.Contains($"float3(105.0f/dx, {y}.0f/dx, 0.5f+10.0f/dx)", setup);
         var stl = Aabb.FromMesh(new STLMesh(Case("stl/buildings.stl")));
         Assert.Equal((0.0, 20.0), (stl.Min.Z, stl.Max.Z));
 
