@@ -1,9 +1,11 @@
 // Does Grasshopper's part for the plug-ins (the example's commands and the tests use it): loads a plug-in
-// assembly, runs its GH_AssemblyPriority, reads its GH_AssemblyInfo, places its components (parameterless
-// constructors) in one document, sets their inputs as a user would, wires them, solves and reports.
+// assembly, runs its GH_AssemblyPriority, reads its GH_AssemblyInfo, gives the component server a proxy for
+// each of its component types, places components from the server's proxies in one document, sets their
+// inputs as a user would, wires them, solves and reports.
 using System.Collections;
 using System.Globalization;
 using System.Reflection;
+using Grasshopper;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Types;
 using Rhino.Geometry;
@@ -14,8 +16,6 @@ public sealed class GrasshopperHost
 {
     public GH_Document Document { get; } = new();
     public List<GH_AssemblyInfo> Infos { get; } = new();
-    /// <summary>One instance of each component type found, as Grasshopper keeps them for its toolbar.</summary>
-    public List<GH_Component> Proxies { get; } = new();
 
     /// <summary>Loads the named plug-in assembly (e.g. "Indoor") the way Grasshopper loads a .gha.</summary>
     public void Load(string assemblyName)
@@ -26,14 +26,16 @@ public sealed class GrasshopperHost
         Infos.AddRange(types.Where(typeof(GH_AssemblyInfo).IsAssignableFrom).Select(t => (GH_AssemblyInfo)New(t)));
         foreach (var t in types.Where(typeof(GH_AssemblyPriority).IsAssignableFrom))
             ((GH_AssemblyPriority)New(t)).PriorityLoad();
-        Proxies.AddRange(types.Where(typeof(GH_Component).IsAssignableFrom).Select(t => (GH_Component)New(t)));
+        foreach (var t in types.Where(typeof(GH_Component).IsAssignableFrom))
+            if (!Instances.ComponentServer.ObjectProxies.Any(p => p.Type == t))
+                Instances.ComponentServer.AddProxy(new GH_ObjectProxy((GH_Component)New(t)));
     }
 
-    /// <summary>Places a new component, found by name or nickname, on the document.</summary>
+    /// <summary>Places a new component, created from the component server's proxy of that name or nickname, on the document.</summary>
     public GH_Component Place(string name)
     {
-        var proxy = Proxies.Single(c => c.Name == name || c.NickName == name);
-        var component = (GH_Component)Activator.CreateInstance(proxy.GetType())!;
+        var proxy = Instances.ComponentServer.ObjectProxies.Single(p => p.Desc.Name == name || p.Desc.NickName == name);
+        var component = (GH_Component)proxy.CreateInstance();
         Document.AddObject(component, false);
         return component;
     }

@@ -4,6 +4,7 @@
 // arguments, clicks Write (Clear with --clear), and prints the logs and the case folder's files.
 // The case goes to <temp>/galredor/<name> unless --Indoor.Dir says otherwise. Exit code 1 when
 // the Indoor Case reports an error.
+using Grasshopper;
 using Grasshopper.Kernel;
 using Indoor;
 
@@ -37,7 +38,7 @@ public static class IndoorCommand
         Feed("Indoor Inlet", "I");
         Feed("Indoor Outlet", "O");
         foreach (var (component, input) in Feeders)
-            if (host.Proxies.Any(p => p.Name == component && (named.Contains(p.NickName.ToLowerInvariant()) || named.Contains(component.ToLowerInvariant()))))
+            if (Instances.ComponentServer.ObjectProxies.Any(p => p.Desc.Name == component && (named.Contains(p.Desc.NickName.ToLowerInvariant()) || named.Contains(component.ToLowerInvariant()))))
                 Feed(component, input);
 
         GrasshopperHost.Set(indoorCase, "Dir", Path.Combine(Path.GetTempPath(), "galredor"));

@@ -6,7 +6,7 @@ using System.Drawing;
 
 namespace Grasshopper.Kernel;
 
-public abstract class GH_Component
+public abstract class GH_Component : IGH_DocumentObject
 {
     private readonly List<(GH_RuntimeMessageLevel Level, string Text)> messages = new();
     private GH_Document? document;

@@ -30,7 +30,7 @@ internal interface IGH_CollectingParam
     void CollectData();
 }
 
-public abstract class GH_Param<T> : IGH_Param, IGH_CollectingParam
+public abstract class GH_Param<T> : IGH_Param, IGH_CollectingParam, IGH_DocumentObject
 {
     public string Name { get; set; } = "";
     public string NickName { get; set; } = "";

@@ -9,8 +9,11 @@ namespace GUI
     /// </summary>
     public class GH_ToggleParam : Param_Boolean
     {
+        /// <summary>The button as Grasshopper's component server offers it, on no component yet.</summary>
+        public GH_ToggleParam() : this("Toggle", "T", "Click to set true for one solution.", null, false) { }
+
         /// <param name="owner">The component the button sits on.</param>
-        public GH_ToggleParam(string name, string nickname, string description, GH_Component owner, bool @default)
+        public GH_ToggleParam(string name, string nickname, string description, GH_Component? owner, bool @default)
         {
             Name = name;
             NickName = nickname;

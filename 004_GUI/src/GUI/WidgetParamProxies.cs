@@ -1,24 +1,20 @@
+using Grasshopper;
+using Grasshopper.Kernel;
+
 namespace GUI
 {
     /// <summary>
-    /// Registers the widget parameters (the toggle button input) for the host; every plug-in calls it
-    /// from its priority hook, so registering twice keeps one entry.
+    /// Registers the widget parameters (the toggle button input) with Grasshopper's component server, which
+    /// never scans this plain library; every plug-in calls it from its priority hook, so registering twice
+    /// keeps one proxy.
     /// </summary>
     public static class WidgetParamProxies
     {
-        private static readonly List<Type> registered = new();
-
-        /// <summary>The widget parameter types registered so far.</summary>
-        public static IReadOnlyList<Type> Registered
-        {
-            get { lock (registered) return registered.ToList(); }
-        }
-
         public static void Register()
         {
-            lock (registered)
-                if (!registered.Contains(typeof(GH_ToggleParam)))
-                    registered.Add(typeof(GH_ToggleParam));
+            var server = Instances.ComponentServer;
+            if (!server.ObjectProxies.Any(p => p.Type == typeof(GH_ToggleParam)))
+                server.AddProxy(new GH_ObjectProxy(new GH_ToggleParam()));
         }
     }
 }

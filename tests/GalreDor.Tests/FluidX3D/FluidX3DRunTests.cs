@@ -11,6 +11,7 @@ namespace GalreDor.Tests.FluidX3D;
 /// The FluidX3D plug-in's components as the example drives them, wired as a user wires them: ABL Flow and
 /// Run Settings into FluidX3D Run, with the stand-in FluidX3D source tree (stubs/FluidX3D) as the Source Dir.
 /// </summary>
+[Collection("Component server")]
 public class FluidX3DRunTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("galredor-fx3d-").FullName;

@@ -1,4 +1,5 @@
 using GalreDor.Example;
+using Grasshopper;
 using Grasshopper.Kernel;
 using GUI;
 using Indoor;
@@ -8,6 +9,7 @@ using Xunit;
 namespace GalreDor.Tests.Indoor;
 
 /// <summary>The Indoor components as the example drives them: loaded, placed, inputs set, solved.</summary>
+[Collection("Component server")]
 public class ComponentTests
 {
     private const string WallOpening = "0,1,1 0,2,1 0,2,2 0,1,2";
@@ -95,15 +97,20 @@ public class ComponentTests
     [Fact]
     public void LoadingReadsIndoorInfoAndRegistersWidgetsOnce()
     {
+        var proxies = Instances.ComponentServer.ObjectProxies;
+        bool Toggle(IGH_ObjectProxy p) => p.Type == typeof(GH_ToggleParam);
+        foreach (var p in proxies.Where(Toggle).ToList()) proxies.Remove(p);
         var host = new GrasshopperHost();
         host.Load("Indoor");
+        Assert.Single(proxies, Toggle);
         host.Load("FluidX3D");
 
         var info = Assert.Single(host.Infos);
         Assert.Equal("GalreDor-Indoor", info.Name);
         Assert.Equal(new Guid("c2e8a1d4-7b39-4f12-9a55-2d6c0b9e4f31"), info.Id);
-        Assert.Equal(typeof(GH_ToggleParam), Assert.Single(WidgetParamProxies.Registered));
-        Assert.Contains(host.Proxies, c => c.Name == "Indoor Inlet" && c.SubCategory == "09 | Indoor");
-        Assert.All(host.Proxies, c => Assert.Equal("GalreDor", c.Category));
+        Assert.Single(proxies, Toggle);
+        var components = proxies.Select(p => p.CreateInstance()).OfType<GH_Component>().ToList();
+        Assert.Contains(components, c => c.Name == "Indoor Inlet" && c.SubCategory == "09 | Indoor");
+        Assert.All(components, c => Assert.Equal("GalreDor", c.Category));
     }
 }

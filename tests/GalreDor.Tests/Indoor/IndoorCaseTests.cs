@@ -5,6 +5,7 @@ using Xunit;
 namespace GalreDor.Tests.Indoor;
 
 /// <summary>Job 1: the Indoor Case as the example drives it: loaded, placed, wired, Write or Clear clicked, solved.</summary>
+[Collection("Component server")]
 public class IndoorCaseTests : IDisposable
 {
     private readonly string dir = Path.Combine(Path.GetTempPath(), "indoorcase-" + Guid.NewGuid().ToString("N"));
