@@ -89,7 +89,8 @@ namespace FluidX3D
             }
             var cloud = Aabb.FromPoints(stls.SelectMany(b => new[] { b.Box.Min, b.Box.Max }));
             bool alongY = Math.Abs(s.FlowDirectionY) > Math.Abs(s.FlowDirectionX);
-            double d = alongY ? s.FlowDirectionY : s.FlowDirectionX, gap = 5 * cloud.Size.Z; // the domain's corner in world (ox, oy)
+            double d = alongY ? s.FlowDirectionY : s.FlowDirectionX, gap = 5 * cloud.Size.Z;
+            // The domain's corner in world coordinates (ox, oy).
             double ox = alongY ? cloud.Center.X - s.DomainLx / 2 : d >= 0 ? cloud.Min.X - gap : cloud.Max.X + gap - s.DomainLx;
             double oy = !alongY ? cloud.Center.Y - s.DomainLy / 2 : d >= 0 ? cloud.Min.Y - gap : cloud.Max.Y + gap - s.DomainLy;
 
