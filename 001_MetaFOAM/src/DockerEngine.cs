@@ -107,6 +107,10 @@ public sealed class DockerEngine : IOpenFoamEngine
                 return false;
             }
 
+            // Drain both pipes so a long answer cannot fill them and stall the CLI.
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
+
             // The caller's timeout maps to a "not responding" reason.
             if (!process.WaitForExit(timeoutMs))
             {

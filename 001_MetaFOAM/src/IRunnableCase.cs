@@ -19,11 +19,11 @@ public interface IRunnableCase
     /// <summary>Run a read-only mesh-quality check. <paramref name="regionName"/> selects a named mesh region; null/empty means the whole mesh.</summary>
     string RunCheckMesh(OpenFoamEngine engine, string regionName = null, int timeoutMinutes = 10);
 
-    /// <summary>Run meshing then simulation. Default: meshing followed by RunSimulation.</summary>
+    /// <summary>Run meshing then simulation. Default: meshing followed by RunSimulation, each with half the timeout.</summary>
     string RunMeshAndSimulate(OpenFoamEngine engine, bool parallel, int directionIndex = -1, int timeoutMinutes = 360)
         => RunMeshing(engine, parallel, headless: true, timeoutMinutes: timeoutMinutes / 2)
            + System.Environment.NewLine
-           + RunSimulation(engine, parallel, directionIndex, timeoutMinutes: 240);
+           + RunSimulation(engine, parallel, directionIndex, timeoutMinutes: timeoutMinutes - timeoutMinutes / 2);
 
     /// <summary>Number of flow directions the case offers. 1 = none (default).</summary>
     int DirectionCount => 1;

@@ -4,7 +4,7 @@ namespace MetaFOAM;
 
 /// <summary>
 /// Type-name allow-list for FileContainer JSON deserialization. Refuses to bind anything outside
-/// the MetaFOAM assembly apart from a few harmless framework collection types.
+/// the MetaFOAM assembly apart from a few harmless framework collection types of plain values.
 /// </summary>
 public sealed class MetaFoamSerializationBinder : ISerializationBinder
 {
@@ -27,8 +27,22 @@ public sealed class MetaFoamSerializationBinder : ISerializationBinder
             throw new InvalidOperationException($"Type '{typeName}' from assembly '{assemblyName}' is not allowed in FileContainer JSON.");
         }
 
-        return Default.BindToType(assemblyName, typeName);
+        Type type = Default.BindToType(assemblyName, typeName);
+        if (isFrameworkCollection && !IsAllowed(type))
+        {
+            throw new InvalidOperationException($"Type '{typeName}' from assembly '{assemblyName}' is not allowed in FileContainer JSON.");
+        }
+        return type;
     }
+
+    // A collection's elements must be plain values, MetaFOAM types, or lists and dictionaries of them.
+    private static bool IsAllowed(Type type) =>
+        type == typeof(string) || type == typeof(object) || type.IsPrimitive
+        || type.Assembly == typeof(MetaFoamSerializationBinder).Assembly
+        || type.IsArray && IsAllowed(type.GetElementType()!)
+        || type.IsGenericType
+           && (type.GetGenericTypeDefinition() == typeof(List<>) || type.GetGenericTypeDefinition() == typeof(Dictionary<,>))
+           && type.GetGenericArguments().All(IsAllowed);
 
     public void BindToName(Type serializedType, out string assemblyName, out string typeName)
         => Default.BindToName(serializedType, out assemblyName, out typeName);

@@ -817,7 +817,7 @@ namespace MetaFOAM
             foreach (var vertex in eachGlobalDomainArray)
             {
                 verticesField.AddValue(
-                    $"({vertex.X} {vertex.Y} {vertex.Z})");
+                    FormattableString.Invariant($"({vertex.X} {vertex.Y} {vertex.Z})"));
             }
 
             // This variable is used for localPointInMesh in snappyHexMeshDict, the point defines the region for the simulation to be calculated. IN THIS CASE THE BUILDING HAS TO BE IN !!! IF NOT THE SIMULATION WONT WORK
@@ -845,7 +845,7 @@ namespace MetaFOAM
                 new Entry(new Address(TopFolder.system, "snappyHexMeshDict.air", false),
                     new EntryKey(
                         new[] {"castellatedMeshControls", "locationInMesh"}),
-                    $"({regionLocPointRefine.X} {regionLocPointRefine.Y} {regionLocPointRefine.Z})"),
+                    FormattableString.Invariant($"({regionLocPointRefine.X} {regionLocPointRefine.Y} {regionLocPointRefine.Z})")),
 
                 new Entry(new Address(TopFolder.system, "snappyHexMeshDict.veg", false),
                     new EntryKey(new[] {"geometry", "refinementBox", "type"}),
@@ -856,7 +856,7 @@ namespace MetaFOAM
                 new Entry(new Address(TopFolder.system, "snappyHexMeshDict.veg", false),
                     new EntryKey(
                         new[] {"castellatedMeshControls", "locationInMesh"}),
-                    $"({regionLocPointRefine.X} {regionLocPointRefine.Y} {regionLocPointRefine.Z})"),
+                    FormattableString.Invariant($"({regionLocPointRefine.X} {regionLocPointRefine.Y} {regionLocPointRefine.Z})")),
 
                 new Entry(new Address(TopFolder.system, "snappyHexMeshDict.terrain", false),
                     new EntryKey(new[] {"geometry", "refinementBox", "type"}),
@@ -867,7 +867,7 @@ namespace MetaFOAM
                 new Entry(new Address(TopFolder.system, "snappyHexMeshDict.terrain", false),
                     new EntryKey(
                         new[] {"castellatedMeshControls", "locationInMesh"}),
-                    $"({regionLocPointRefine.X} {regionLocPointRefine.Y} {regionLocPointRefine.Z})"),
+                    FormattableString.Invariant($"({regionLocPointRefine.X} {regionLocPointRefine.Y} {regionLocPointRefine.Z})")),
 
 
             });
@@ -878,7 +878,7 @@ namespace MetaFOAM
 
             Entry setEntry = new Entry(new Address(TopFolder.system, "air", "topoSetDict"),
                 new EntryKey(new[] {"actions", "0", "sourceInfo", "outsidePoints"}),
-                $"(({regionLocPoint.X} {regionLocPoint.Y} {regionLocPoint.Z}))"
+                FormattableString.Invariant($"(({regionLocPoint.X} {regionLocPoint.Y} {regionLocPoint.Z}))")
             );
             setEntry.Modify(this.AirRegion);
         }

@@ -68,11 +68,14 @@ public partial class STLMesh
         using (var fs = new FileStream(filePath, FileMode.Open, FileAccess.Read))
         {
             if (fs.Length < 84) return StlFormat.Unknown;
-            byte[] header = new byte[80];
-            fs.Read(header, 0, 80);
-            string headerStr = Encoding.ASCII.GetString(header);
+            byte[] header = new byte[84];
+            fs.Read(header, 0, 84);
+            string headerStr = Encoding.ASCII.GetString(header, 0, 80);
 
-            if (headerStr.StartsWith("solid", StringComparison.OrdinalIgnoreCase))
+            // A binary header may begin with "solid" too; a binary file's length follows from its
+            // triangle count.
+            if (headerStr.StartsWith("solid", StringComparison.OrdinalIgnoreCase)
+                && fs.Length != 84 + 50L * BinaryPrimitives.ReadUInt32LittleEndian(header.AsSpan(80)))
             {
                 return StlFormat.ASCII;
             }

@@ -66,12 +66,12 @@ public class TerrainRegion : Region
       Foamonary topoSetDict_action_1_source_info = new();
       // The origin is lowered by both thicknesses; a domain corner at z 0 with thicknesses 2 and 3
       // gives z -5, the base of both layers.
-      topoSetDict_action_1_source_info.AddValue("origin", $"({origin.X} {origin.Y} {origin.Z - Thickness01 - Thickness02})");
-      topoSetDict_action_1_source_info.AddValue("i", $"({size_vector_0.X} {size_vector_0.Y} {size_vector_0.Z})");
-      topoSetDict_action_1_source_info.AddValue("j", $"({size_vector_2.X} {size_vector_2.Y} {size_vector_2.Z})");
+      topoSetDict_action_1_source_info.AddValue("origin", FormattableString.Invariant($"({origin.X} {origin.Y} {origin.Z - Thickness01 - Thickness02})"));
+      topoSetDict_action_1_source_info.AddValue("i", FormattableString.Invariant($"({size_vector_0.X} {size_vector_0.Y} {size_vector_0.Z})"));
+      topoSetDict_action_1_source_info.AddValue("j", FormattableString.Invariant($"({size_vector_2.X} {size_vector_2.Y} {size_vector_2.Z})"));
       // k has length Domain.Z.Max measured from the lowered origin, so with Z.Max 100 and an
       // origin at z -5 the box reaches z 95.
-      topoSetDict_action_1_source_info.AddValue("k", $"({0} {0} {baseCase.Domain.Z.Max})");
+      topoSetDict_action_1_source_info.AddValue("k", FormattableString.Invariant($"({0} {0} {baseCase.Domain.Z.Max})"));
 
       Foamonary topoSetDict_action_1 = new();
       topoSetDict_action_1.AddValue("name", "terrain_layer1");

@@ -119,6 +119,7 @@ namespace MetaFOAM
             + "      for f in libOpenFOAM.dll libOpenFOAM.a libOpenFOAM.def libmeshTools.dll libmeshTools.a libmeshTools.def; do\n"
             + "        [ -f \"$FOAM_LIBBIN/$f.galredor-orig\" ] && cp \"$FOAM_LIBBIN/$f.galredor-orig\" \"$FOAM_LIBBIN/$f\"\n"
             + "      done\n"
+            + "      cp \"$bbSrc.galredor-orig\" \"$bbSrc\"\n"
             + "      status=$coreStatus\n"
             + "    else\n"
             + "      echo 'SUCCESS: blueCFD core patched and rebuilt (boundBox static-init fix).'\n"

@@ -224,7 +224,7 @@ public class Util
                         // We must check if the items are bracket-separated or not
                         string lineBefore = lines[lineNum - 1].Trim();
                         
-                        if (lineBefore == "(" || lineBefore == "}")
+                        if (lineBefore == "(" || lineBefore == ")" || lineBefore == "}")
                         {
                             // bracket separated items
                             foamistPeeked.AddFoamanary(dict, -1);
@@ -276,7 +276,12 @@ public class Util
 
                     //add the empty list to the current dict
                     var peeked = stackPath.Peek();
-                    if (peeked is Foamist foamistPeeked)
+                    if (peeked is Foamist bracketSeparated && lines[lineNum - 1].Trim() is "(" or ")" or "}")
+                    {
+                        // Foamist case after a bracket: the new list is an unnamed item of the current Foamist
+                        bracketSeparated.AddFoamist(list, -1);
+                    }
+                    else if (peeked is Foamist foamistPeeked)
                     {
                         // Foamist case: first convert the preceding value to a Foamonary, then add that as a child of the current Foamist
                         var lastKey = foamistPeeked.GetLastKey();

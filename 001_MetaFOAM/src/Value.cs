@@ -43,10 +43,9 @@ namespace MetaFOAM
 
             // Handle vector content: "U (0.5 0 0)" gives Prefix="U", Content="(0.5 0 0)"
             string[] parts = restOfString.Split(new[] { ' ' }, 3, StringSplitOptions.RemoveEmptyEntries);
-            // Exactly three non-empty tokens mean a vector: "(0.5", "0" and "0)" lose their
-            // parentheses and are rebuilt as "(0.5 0 0)". Because the split is capped at three,
-            // the third token keeps any further text.
-            if (parts.Length == 3)
+            // Exactly three non-empty tokens in one pair of parentheses mean a vector: "(0.5", "0"
+            // and "0)" lose their parentheses and are rebuilt as "(0.5 0 0)".
+            if (parts.Length == 3 && restOfString.StartsWith('(') && restOfString.EndsWith(')') && !parts[2].Contains(' '))
             {
                 // Vector content with parentheses
                 string x = parts[0].Replace("(", "").Replace(")", "");
@@ -57,7 +56,7 @@ namespace MetaFOAM
             }
             else
             {
-                // Two or fewer tokens are stored as written, e.g. "uniform 10".
+                // Anything else is stored as written, e.g. "uniform 10" or "uniform (0 0 1)".
                 Content = restOfString;
             }
         }

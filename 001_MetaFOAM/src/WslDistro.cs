@@ -146,17 +146,19 @@ namespace MetaFOAM
                 {
                     return Array.Empty<string>();
                 }
-                // Reads the output to the end before waiting, so a child that fills the pipe
-                // cannot stall. wsl.exe writes UTF-16, hence Encoding.Unicode above.
-                var output = process.StandardOutput.ReadToEnd();
-                // Gives up with an empty list after 10 seconds.
+                // Reads the output while waiting, so a child that fills the pipe cannot stall and
+                // one that never closes it still times out. wsl.exe writes UTF-16, hence
+                // Encoding.Unicode above.
+                var output = process.StandardOutput.ReadToEndAsync();
+                // Gives up with an empty list after 10 seconds, and stops the child.
                 if (!process.WaitForExit(10000))
                 {
+                    process.Kill(true);
                     return Array.Empty<string>();
                 }
                 // Strips stray NUL characters, then splits on LF and removes CR, so CRLF output
                 // yields clean names.
-                return output.Replace("\0", "")
+                return output.Result.Replace("\0", "")
                     .Split('\n')
                     .Select(l => l.Trim().TrimEnd('\r'))
                     .Where(l => l.Length > 0)

@@ -124,10 +124,10 @@ namespace MetaFOAM
             {
                 return string.Empty;
             }
-            // Reads to the end before waiting. A timeout after 10 seconds yields empty output, and
-            // UTF-16 NULs are removed from the text.
-            var output = process.StandardOutput.ReadToEnd();
-            return process.WaitForExit(10000) ? output.Replace("\0", "") : string.Empty;
+            // Reads while waiting. A timeout after 10 seconds yields empty output, and UTF-16 NULs
+            // are removed from the text.
+            var output = process.StandardOutput.ReadToEndAsync();
+            return process.WaitForExit(10000) ? output.Result.Replace("\0", "") : string.Empty;
         }
     }
 }

@@ -97,7 +97,12 @@ public class CampusCaseTests : IDisposable
     [Fact]
     public void TerrainAddsTheSolidLayersUnderTheDomain()
     {
-        Write(terrain: true, vegetation: true);
+        // Under a comma-decimal culture every number is still written with a dot.
+        var culture = Thread.CurrentThread.CurrentCulture;
+        Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+        try { Write(terrain: true, vegetation: true); }
+        finally { Thread.CurrentThread.CurrentCulture = culture; }
+        Assert.All(Directory.GetFiles(Path.Combine(_dir, "campus"), "*", SearchOption.AllDirectories), f => Assert.DoesNotMatch(@"\d,\d", File.ReadAllText(f)));
 
         Assert.Matches(@"solid\s*\(\s*buildings\s*terrain\s*\);", Read("system/controlDict"));
         Assert.Contains("thickness    0.1;", Read("system/terrain/extrudeMeshDict_terrain_layer1"));

@@ -31,6 +31,15 @@ public class DictionaryTests
             (0 0 0)
             (1 0 0)
         );
+        regions
+        (
+            (
+                1
+            )
+            (
+                2
+            )
+        );
         """;
 
     static readonly Address UAddress = new(TopFolder.Zero, "air", "U");
@@ -76,6 +85,15 @@ public class DictionaryTests
               (0 0 0)
               (1 0 0)
             );
+            regions
+            (
+              (
+                1
+              )
+              (
+                2
+              )
+            );
 
             """;
         Assert.Equal(printed, dict.GetRawContent().ReplaceLineEndings("\n"));
@@ -86,7 +104,6 @@ public class DictionaryTests
     [InlineData("{\na 1;\n}", "Dictionary started without key")]
     [InlineData("(\n1\n)", "List started without key")]
     [InlineData("a 1;\n}\nb 2;", "Stack empty")]
-    [InlineData("x\n(\n(\n1\n)\n)", "Sequence contains no elements")]
     public void MalformedDictionaryThrows(string text, string message)
     {
         var ex = Assert.ThrowsAny<Exception>(() => Util.ParseOFDictionaryNew(text.Split('\n')));
@@ -114,6 +131,9 @@ public class DictionaryTests
         // The binder refuses types from outside MetaFOAM.
         const string foreign = """{"Type":"DictionaryContainer","Foamonary":{"content":{"x":{"$type":"System.IO.FileInfo, System.IO.FileSystem","OriginalPath":"/etc/passwd"}}}}""";
         Assert.Throws<JsonSerializationException>(() => Util.DeSerialize(foreign));
+        // So does a framework list of them.
+        const string foreignList = """{"Type":"DictionaryContainer","Foamonary":{"content":{"x":{"$type":"System.Collections.Generic.List`1[[System.IO.FileInfo, System.IO.FileSystem]], System.Private.CoreLib","$values":[]}}}}""";
+        Assert.Throws<JsonSerializationException>(() => Util.DeSerialize(foreignList));
     }
 
     [Theory]
@@ -155,6 +175,8 @@ public class DictionaryTests
         var vector = new Value("U (0.5 0 0);");
         Assert.Equal(("U", "(0.5 0 0)", true), (vector.Prefix, vector.Content, vector.VectorContent));
         Assert.Equal("p uniform 10", new Value("p uniform 10;").ToString());
+        var field = new Value("value uniform (0 0 1);");
+        Assert.Equal(("uniform (0 0 1)", false), (field.Content, field.VectorContent));
         Assert.Equal("uniform (0.5 1 2)", new Value("uniform", new[] { 0.5, 1, 2 }).ToString());
         Assert.Throws<ArgumentException>(() => new Value("bare;"));
     }

@@ -55,6 +55,13 @@ public class EngineTests : IDisposable
         DockerEngine.WarmDaemonProbe(out _);
         Assert.True(new DockerEngine().IsAvailable(out string reason));
         Assert.Equal("", reason);
+
+        // An engine with much to say still answers in time.
+        string cli = Path.Combine(_dir, "docker");
+        File.WriteAllText(cli, "#!/bin/sh\nseq 100000\nseq 100000 >&2\n");
+        File.SetUnixFileMode(cli, UnixFileMode.UserRead | UnixFileMode.UserExecute);
+        Environment.SetEnvironmentVariable(ContainerCli.OverrideVariable, cli);
+        Assert.True(DockerEngine.IsDaemonRunning(out reason, 10_000), reason);
     }
 
     [Theory]

@@ -35,6 +35,7 @@ public sealed class GeometryTests : IDisposable
     public void BinaryStlIsReadTriangleByTriangle()
     {
         var bytes = new byte[84 + 50];
+        "solid exported by a CAD tool"u8.CopyTo(bytes); // binary headers often begin with "solid" too
         BitConverter.GetBytes(1u).CopyTo(bytes, 80);
         float[] triangle = { 0, 0, 1, 0, 0, 0, 1, 0, 0, 0, 1, 0 };
         for (int i = 0; i < triangle.Length; i++) BitConverter.GetBytes(triangle[i]).CopyTo(bytes, 84 + 4 * i);

@@ -29,15 +29,19 @@ public class InstallTests : IDisposable
     }
 
     [Fact]
-    public void CorePatchStagePatchesBoundBoxOnceAndGetStateSeesIt()
+    public void CorePatchStagePatchesBoundBoxOnceAfterAFailedRebuildAndGetStateSeesIt()
     {
         string src = Path.Combine(_dir, "src", "OpenFOAM", "meshes", "boundBox", "boundBox.C");
         Directory.CreateDirectory(Path.GetDirectoryName(src)!);
         Directory.CreateDirectory(Path.Combine(_dir, "src", "meshTools"));
         File.WriteAllLines(src, new[] { BlueCfdCorePatch.UnpatchedGreatBoxLine, BlueCfdCorePatch.UnpatchedInvertedBoxLine });
         Assert.Equal(BlueCfdCorePatch.State.Unpatched, BlueCfdCorePatch.GetState(src));
-        // wmake, the core rebuild, is a no-op here.
-        string stage = "status=0; wmake() { :; }\n" + UmfInstallCommandBuilder.BuildBlueCfdCorePatchStage();
+        // wmake, the core rebuild, is a no-op here, or fails while the file 'fail' is there.
+        string stage = "status=0; wmake() { [ ! -e \"$WM_PROJECT_DIR/fail\" ]; }\n" + UmfInstallCommandBuilder.BuildBlueCfdCorePatchStage();
+        File.WriteAllText(Path.Combine(_dir, "fail"), "");
+        Assert.Contains("ERROR: blueCFD core rebuild failed", Bash(stage, _dir).StdOut);
+        Assert.Equal(BlueCfdCorePatch.State.Unpatched, BlueCfdCorePatch.GetState(src));
+        File.Delete(Path.Combine(_dir, "fail"));
 
         string first = Bash(stage, _dir).StdOut, second = Bash(stage, _dir).StdOut;
 
