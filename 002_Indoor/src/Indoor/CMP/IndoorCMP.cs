@@ -5,7 +5,7 @@ using GUI;
 using Indoor.Properties;
 using MetaFOAM;
 using Rhino.Geometry;
-using Material = System.Drawing.Bitmap;
+using System.Drawing;
 
 namespace Indoor.CMP
 {
@@ -19,16 +19,16 @@ namespace Indoor.CMP
         public override Guid ComponentGuid => new("3B2C4D5E-6F70-4182-9324-556677889ABB");
         public override GH_Exposure Exposure => GH_Exposure.tertiary;
 
-        protected override Material Icon
+        protected override Bitmap Icon
         {
             get
             {
-                var shived = GalreDorIcons.For(Name);
-                if (shived != null) return shived;
+                var icon = GalreDorIcons.For(Name);
+                if (icon != null) return icon;
                 byte[] bytes = Resources.Eddy_Indoor__Indoor_VHS;
                 if (bytes is null) return null!;
                 using var ms = new System.IO.MemoryStream(bytes);
-                return new Material(ms);
+                return new Bitmap(ms);
             }
         }
 
@@ -68,16 +68,16 @@ namespace Indoor.CMP
         public override Guid ComponentGuid => new("4C3D5E6F-7081-4293-A435-6677889AABCC");
         public override GH_Exposure Exposure => GH_Exposure.tertiary;
 
-        protected override Material Icon
+        protected override Bitmap Icon
         {
             get
             {
-                var shived = GalreDorIcons.For(Name);
-                if (shived != null) return shived;
+                var icon = GalreDorIcons.For(Name);
+                if (icon != null) return icon;
                 byte[] bytes = Resources.Eddy_Indoor__Indoor_CO2Emitter;
                 if (bytes is null) return null!;
                 using var ms = new System.IO.MemoryStream(bytes);
-                return new Material(ms);
+                return new Bitmap(ms);
             }
         }
 
@@ -117,16 +117,16 @@ namespace Indoor.CMP
         public override Guid ComponentGuid => new("5D4E6F70-8192-43A4-B546-77889AABBCDD");
         public override GH_Exposure Exposure => GH_Exposure.tertiary;
 
-        protected override Material Icon
+        protected override Bitmap Icon
         {
             get
             {
-                var shived = GalreDorIcons.For(Name);
-                if (shived != null) return shived;
+                var icon = GalreDorIcons.For(Name);
+                if (icon != null) return icon;
                 byte[] bytes = Resources.Eddy_Indoor__Indoor_ViralEmitter;
                 if (bytes is null) return null!;
                 using var ms = new System.IO.MemoryStream(bytes);
-                return new Material(ms);
+                return new Bitmap(ms);
             }
         }
 
@@ -166,16 +166,16 @@ namespace Indoor.CMP
         public override Guid ComponentGuid => new("6E5F7081-92A3-44B5-C657-889AABBCCDEE");
         public override GH_Exposure Exposure => GH_Exposure.secondary;
 
-        protected override Material Icon
+        protected override Bitmap Icon
         {
             get
             {
-                var shived = GalreDorIcons.For(Name);
-                if (shived != null) return shived;
+                var icon = GalreDorIcons.For(Name);
+                if (icon != null) return icon;
                 byte[] bytes = Resources.indoor_wall;
                 if (bytes is null) return null!;
                 using var ms = new System.IO.MemoryStream(bytes);
-                return new Material(ms);
+                return new Bitmap(ms);
             }
         }
 
