@@ -206,7 +206,7 @@ namespace Indoor.CMP
             }
 
             double wallTemp = double.NaN;
-            double? wallTempOpt = (da.GetData(9, ref wallTemp) && !double.IsNaN(wallTemp)) ? wallTemp : (double?)null;
+            double? wallTempOpt = (da.GetData(9, ref wallTemp) && !double.IsNaN(wallTemp)) ? wallTemp : null;
 
             bool write = false;
             da.GetData(10, ref write);
