@@ -63,8 +63,7 @@ namespace FluidX3D
             var st = new FluidX3DRunSettings
             { MemoryMb = mem, SimSeconds = t, ExportIntervalSeconds = ex, GroundZ = gz, SourceDirectory = src ?? "", Interactive = interactive };
 
-            bool review = interactive && (System.Runtime.InteropServices.RuntimeInformation.IsOSPlatform(System.Runtime.InteropServices.OSPlatform.OSX));
-            if (review)
+            if (interactive && System.Runtime.InteropServices.RuntimeInformation.IsOSPlatform(System.Runtime.InteropServices.OSPlatform.OSX))
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Warning,
                     "Interactive graphics on macOS needs XQuartz installed (brew install --cask xquartz); the run script then builds FluidX3D against it. On Windows it works without extra setup.");
             Message = interactive ? $"Interactive @ {mem}MB" : $"{t:0}s @ {mem}MB";
@@ -170,10 +169,10 @@ namespace FluidX3D
 
             try
             {
-                var one = FluidX3DCaseRunner.Execute(building, uref, zref, z0, flowX, flowY, inputDir, st, doPrepare || doRun, doRun);
-                _status = one.Status;
-                _caseDir = one.CaseRoot;
-                _vtkDir = one.ExportDirectory;
+                var result = FluidX3DCaseRunner.Execute(building, uref, zref, z0, flowX, flowY, inputDir, st, doPrepare || doRun, doRun);
+                _status = result.Status;
+                _caseDir = result.CaseRoot;
+                _vtkDir = result.ExportDirectory;
                 Message = doRun ? (st.Interactive ? "Interactive" : "Launched") : "Prepared";
             }
             catch (Exception ex) { _status = "Error: " + ex.Message; AddRuntimeMessage(GH_RuntimeMessageLevel.Error, ex.Message); }
