@@ -245,10 +245,8 @@ public class Util
                     else if (peeked != null)
                     {
                         // Foamonary case: Add as keyed item
-                        var peekedDict = peeked;
-                    
                         var key = lines[lineNum - 1].Trim();
-                        peekedDict.AddFoamanary(key, dict);
+                        peeked.AddFoamanary(key, dict);
                         
                     }
                     
@@ -285,17 +283,15 @@ public class Util
                     {
                         // Foamist case: first convert the preceding value to a Foamonary, then add that as a child of the current Foamist
                         var lastKey = foamistPeeked.GetLastKey();
-                        var secondLastKey = (string)foamistPeeked.GetLastValue();
+                        var lastValue = (string)foamistPeeked.GetLastValue();
                         foamistPeeked.Remove(lastKey);
-                        foamistPeeked.AddFoamist(secondLastKey, list);
+                        foamistPeeked.AddFoamist(lastValue, list);
                     }
                     else if (peeked != null)
                     {
                         // Foamonary case: Add as keyed item
-                        var peekedDict = peeked;
-                    
                         var key = lines[lineNum - 1].Trim();
-                        peekedDict.AddFoamist(key, list);
+                        peeked.AddFoamist(key, list);
                         
                     }
                     
@@ -316,10 +312,8 @@ public class Util
                     if (stackPath.Peek() is Foamist foamist)
                     {
                         // The key is just an index
-                        var value = line;
-                        
                         // a value seen within a list will be added directly (no key or key-value pairs within lists)
-                        foamist.AddValue(value);
+                        foamist.AddValue(line);
 
                     }
                     else
@@ -330,12 +324,12 @@ public class Util
                         if (null != peekedDict)
                         {
                             // the key value pair reading
-                            var thread = line.Split(' ', 2);
+                            var parts = line.Split(' ', 2);
                             
-                            if (thread.Length == 2)
+                            if (parts.Length == 2)
                             {
-                                var key = thread[0];
-                                var value = thread[1].Trim().Trim(';');
+                                var key = parts[0];
+                                var value = parts[1].Trim().Trim(';');
                                 
                                 peekedDict.AddValue(key, value);
                             }
@@ -358,13 +352,13 @@ public class Util
         return results;
     }
 
-    public static void PrintOFDictionaryNew(Foamonary foamection, int indentLevel, 
+    public static void PrintOFDictionaryNew(Foamonary foamonary, int indentLevel, 
         bool printAll, ref StringBuilder SB, bool inFoamist = true)
     {
         var count = 0;
-        inFoamist = (foamection.GetType() == typeof(Foamist));
+        inFoamist = (foamonary.GetType() == typeof(Foamist));
         
-        foreach (var kvp in foamection.content)
+        foreach (var kvp in foamonary.content)
         {
             count++;
             if (kvp.Value == null && kvp.Key == null) return; 
@@ -399,13 +393,13 @@ public class Util
                         .AppendLine(stringVal);
                 }
             }
-            else //if the value is another foamectory
+            else //if the value is another dictionary or list
             {
-                var innerFoamectory = (Foamonary)val;
+                var inner = (Foamonary)val;
                 
                 var inList = (val.GetType() == typeof(Foamist));
                 
-                // add the name of the nested foamn
+                // add the name of the nested dictionary or list
                 if (!inList) //if it is not a list, it is a dictionary
                 {
                     var isKeyNum = int.TryParse(key, out var _); //if key is a number, just ignore it since it may be a list2d entry or whatever
@@ -435,7 +429,7 @@ public class Util
                         .AppendLine("(");
 
                 // write nested nodes to SB
-                PrintOFDictionaryNew(innerFoamectory, indentLevel+1, printAll, ref SB, inList);
+                PrintOFDictionaryNew(inner, indentLevel+1, printAll, ref SB, inList);
                 
                 //add the closing bracket
 
@@ -546,12 +540,12 @@ public class Util
     /// </summary>
     public static string RemoveSpecialCharacters(string text)
     {
-        // retains snappyhexmeshclasses names
+        // retains snappyHexMesh class names
         text = text.Trim(['(', ')','\\','#',',']);
         text = text.Replace(" ", "_");
         text = text.Replace('.', '_');
         text = text.Replace("\"", "\\\"");
-        text = text.Replace(':', '_'); //handles if it is snappyhexmsh keyword
+        text = text.Replace(':', '_'); //handles if it is snappyHexMesh keyword
         return text;
     }
 
@@ -702,13 +696,13 @@ public class Util
     /// <summary>
     /// Recursively extracts keys and values from Foamonary types
     /// </summary>
-    /// <param name="foamection">Foamonary object</param>
+    /// <param name="foamonary">Foamonary object</param>
     /// <param name="keys">list of keys</param>
     /// <param name="values">list of values</param>
-    /// <param name="prefix">the hstack key string that has to be prefixed</param>
-    public static void ExtractKeyValuesNew(Foamonary foamection, List<string> keys, List<string> values, string prefix)
+    /// <param name="prefix">the parent's dotted key path, prefixed to each key</param>
+    public static void ExtractKeyValuesNew(Foamonary foamonary, List<string> keys, List<string> values, string prefix)
     {
-        foreach (var kvp in foamection.content)
+        foreach (var kvp in foamonary.content)
         {
             string key = string.IsNullOrEmpty(prefix) ? kvp.Key : prefix + '.' + kvp.Key;
 
@@ -826,8 +820,7 @@ public class Util
 
         if (newFC?.Foamonary != null)
         {
-            var content = DeserializeToFoamanary(newFC.Foamonary);
-            newFC.Foamonary = content;
+            newFC.Foamonary = DeserializeToFoamanary(newFC.Foamonary);
         }
         return newFC;
     }
@@ -889,18 +882,18 @@ public class Util
         
         Foamonary currentNode = FC.Foamonary;
 
-        void Assign(Foamonary target, string i, object v)
+        void Assign(Foamonary target, string entryKey, object v)
         {
             switch (v)
             {
                 case string s:
-                    target.AddValue(i, s);
+                    target.AddValue(entryKey, s);
                     break;
                 case Foamist lst:
-                    target.AddFoamist(i, lst);
+                    target.AddFoamist(entryKey, lst);
                     break;
                 case Foamonary n:
-                    target.AddFoamanary(i, n);
+                    target.AddFoamanary(entryKey, n);
                     break;
             }
         }
