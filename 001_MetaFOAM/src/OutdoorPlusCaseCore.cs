@@ -35,13 +35,13 @@ namespace MetaFOAM
             ModLogs = new StringBuilder();
 
             // mesh names
-            string vnames = VegetationRegion != null
+            string surfaceNames = VegetationRegion != null
                 ? $"(\"{VegetationRegion.Name}.stl\" \"{BuildingRegion.Name}.stl\" )"
                 : $"(\"{BuildingRegion.Name}.stl\" )";
             setting.AddEntry(new Entry(
                 new Address(TopFolder.system, "surfaceFeaturesDict" ),
                 new EntryKey("surfaces" ),
-                vnames));
+                surfaceNames));
             setting.AddEntry(new Entry(
                 new Address(TopFolder.system, "controlDict" ),
                 new EntryKey("regions" ),
@@ -426,7 +426,7 @@ namespace MetaFOAM
             return value;
         }
 
-        private static bool NeedsMappedWallTolerance(string patchName, string? samplePatch)
+        private static bool NeedsMappedWallTolerance(string patchName, string? neighbourPatch)
         {
             static bool IsGroundLike(string? value)
                 => !string.IsNullOrWhiteSpace(value) &&
@@ -434,7 +434,7 @@ namespace MetaFOAM
                     value.Contains("ground", StringComparison.OrdinalIgnoreCase) ||
                     value.Contains("underground", StringComparison.OrdinalIgnoreCase));
 
-            return IsGroundLike(patchName) || IsGroundLike(samplePatch);
+            return IsGroundLike(patchName) || IsGroundLike(neighbourPatch);
         }
 
         /// <summary>
@@ -689,29 +689,29 @@ namespace MetaFOAM
 
             // Domain box parameters
             // Model + Refinement + Domain(layoutCalc)
-            int voxelLimit = Convert.ToInt32(domainBoxParas[0]);
-            double defFactor = domainBoxParas[5];
+            int voxelSize = Convert.ToInt32(domainBoxParas[0]);
+            double refinementOffset = domainBoxParas[5];
 
             // Assigns default map voxel edge length in case a value 0 is written in the computing parameters
-            if (voxelLimit <= 0)
-                voxelLimit = 15;
+            if (voxelSize <= 0)
+                voxelSize = 15;
 
             // Assigns default distance to model stl mesh refinement box edges in case a value 0 is written in the computing parameters
-            if (defFactor <= 0.0)
-                defFactor = 1;
+            if (refinementOffset <= 0.0)
+                refinementOffset = 1;
 
             var modelBox = OrientedBox.FromMesh(boundPlane, refMesh);
 
-            var eachRefinementBox = modelBox.Inflated(defFactor, defFactor, 0);
-            var eachRefinementVertices = eachRefinementBox.GetCorners();
-            var extrudeVector = new Vec3(0, 0, defFactor);
-            eachRefinementVertices[4] += extrudeVector;//CCW according to OF and object elevated with respect to Z=0
-            eachRefinementVertices[5] += extrudeVector;
-            eachRefinementVertices[6] += extrudeVector;
-            eachRefinementVertices[7] += extrudeVector;
-            eachRefinementBox = OrientedBox.FromPoints(boundPlane, eachRefinementVertices);
+            var refinementBox = modelBox.Inflated(refinementOffset, refinementOffset, 0);
+            var refinementVertices = refinementBox.GetCorners();
+            var extrudeVector = new Vec3(0, 0, refinementOffset);
+            refinementVertices[4] += extrudeVector;//CCW according to OF and object elevated with respect to Z=0
+            refinementVertices[5] += extrudeVector;
+            refinementVertices[6] += extrudeVector;
+            refinementVertices[7] += extrudeVector;
+            refinementBox = OrientedBox.FromPoints(boundPlane, refinementVertices);
 
-            this.Refinement = eachRefinementBox;
+            this.Refinement = refinementBox;
 
             var modelMaxHeight = modelBox.Z.Max;
 
@@ -730,62 +730,62 @@ namespace MetaFOAM
             if (skyAir <= 0.0)
                 skyAir = modelMaxHeight * 5;
 
-            var eachRefinedDomainVertices = Refinement.GetCorners();
+            var domainVertices = Refinement.GetCorners();
 
             Vec3 caVec = new Vec3(0, 0, 1) * skyAir;
-            eachRefinedDomainVertices[4] += caVec;
-            eachRefinedDomainVertices[5] += caVec;
-            eachRefinedDomainVertices[6] += caVec;
-            eachRefinedDomainVertices[7] += caVec;
+            domainVertices[4] += caVec;
+            domainVertices[5] += caVec;
+            domainVertices[6] += caVec;
+            domainVertices[7] += caVec;
 
             Vec3 gsVec = -1 * boundPlane.YAxis * leftGround;
 
-            eachRefinedDomainVertices[0] += gsVec;
-            eachRefinedDomainVertices[1] += gsVec;
-            eachRefinedDomainVertices[4] += gsVec;
-            eachRefinedDomainVertices[5] += gsVec;
+            domainVertices[0] += gsVec;
+            domainVertices[1] += gsVec;
+            domainVertices[4] += gsVec;
+            domainVertices[5] += gsVec;
 
             Vec3 gnVec = boundPlane.YAxis * rightGround;
 
-            eachRefinedDomainVertices[2] += gnVec;
-            eachRefinedDomainVertices[3] += gnVec;
-            eachRefinedDomainVertices[6] += gnVec;
-            eachRefinedDomainVertices[7] += gnVec;
+            domainVertices[2] += gnVec;
+            domainVertices[3] += gnVec;
+            domainVertices[6] += gnVec;
+            domainVertices[7] += gnVec;
 
             Vec3 geVec = -1 * boundPlane.XAxis * depthGround;
 
-            eachRefinedDomainVertices[0] += geVec;
-            eachRefinedDomainVertices[3] += geVec;
-            eachRefinedDomainVertices[4] += geVec;
-            eachRefinedDomainVertices[7] += geVec;
+            domainVertices[0] += geVec;
+            domainVertices[3] += geVec;
+            domainVertices[4] += geVec;
+            domainVertices[7] += geVec;
 
             Vec3 gWVec = boundPlane.XAxis * depthGround;
 
-            eachRefinedDomainVertices[1] += gWVec;
-            eachRefinedDomainVertices[2] += gWVec;
-            eachRefinedDomainVertices[5] += gWVec;
-            eachRefinedDomainVertices[6] += gWVec;
+            domainVertices[1] += gWVec;
+            domainVertices[2] += gWVec;
+            domainVertices[5] += gWVec;
+            domainVertices[6] += gWVec;
 
-            var eachRefinedDomainBox =
-                OrientedBox.FromPoints(boundPlane, eachRefinedDomainVertices);
+            var roughDomainBox =
+                OrientedBox.FromPoints(boundPlane, domainVertices);
 
-            int meshDivX = Convert.ToInt32(Math.Ceiling(eachRefinedDomainBox.X.Length / voxelLimit));
-            double xNew = meshDivX * voxelLimit;
+            int meshDivX = Convert.ToInt32(Math.Ceiling(roughDomainBox.X.Length / voxelSize));
+            double xNew = meshDivX * voxelSize;
 
-            int meshDivY = Convert.ToInt32(Math.Ceiling(eachRefinedDomainBox.Y.Length / voxelLimit));
-            double yNew = meshDivY * voxelLimit;
+            int meshDivY = Convert.ToInt32(Math.Ceiling(roughDomainBox.Y.Length / voxelSize));
+            double yNew = meshDivY * voxelSize;
 
-            int meshDivZ = Convert.ToInt32(Math.Ceiling(eachRefinedDomainBox.Z.Length / voxelLimit));
-            double zNew = meshDivZ * voxelLimit;
+            int meshDivZ = Convert.ToInt32(Math.Ceiling(roughDomainBox.Z.Length / voxelSize));
+            double zNew = meshDivZ * voxelSize;
 
-            var finalPlane = boundPlane.WithOrigin(eachRefinedDomainBox.Center);
+            var finalPlane = boundPlane.WithOrigin(roughDomainBox.Center);
 
             this.Domain = new OrientedBox(
                 finalPlane,
                 // xNew vs x.Length to correct rounding errors
                 new Extent(-xNew / 2, xNew / 2),
                 new Extent(-yNew / 2, yNew / 2),
-                new Extent(-eachRefinedDomainBox.Z.Length / 2, zNew - eachRefinedDomainBox.Z.Length / 2)
+                new Extent(-roughDomainBox.Z.Length / 2, zNew - roughDomainBox.Z.Length / 2)
             );
 
             var entries = new List<Entry>();
@@ -800,21 +800,21 @@ namespace MetaFOAM
 
             AddFileContainer(new MeshContainer(new Address(TopFolder.constant, new string[] { "triSurface" }, refineName), refinementMesh));
 
-            Vec3[] eachGlobalDomainArray = Domain.GetCorners();
+            Vec3[] domainCorners = Domain.GetCorners();
 
-            var hexAddr = new Foamist();
+            var cellCounts = new Foamist();
 
-            hexAddr.AddValue(meshDivX.ToString());
-            hexAddr.AddValue(meshDivY.ToString());
-            hexAddr.AddValue(meshDivZ.ToString());
+            cellCounts.AddValue(meshDivX.ToString());
+            cellCounts.AddValue(meshDivY.ToString());
+            cellCounts.AddValue(meshDivZ.ToString());
 
             var blocks = new Foamist();
-            blocks.AddFoamanary("hex (0 1 2 3 4 5 6 7)", hexAddr);
+            blocks.AddFoamanary("hex (0 1 2 3 4 5 6 7)", cellCounts);
             blocks.AddValue("simpleGrading (1 1 1)");
 
             var verticesField = new Foamist();
 
-            foreach (var vertex in eachGlobalDomainArray)
+            foreach (var vertex in domainCorners)
             {
                 verticesField.AddValue(
                     FormattableString.Invariant($"({vertex.X} {vertex.Y} {vertex.Z})"));
@@ -832,8 +832,8 @@ namespace MetaFOAM
             entries.AddRange(new List<Entry>
             {
                 new Entry(new Address(TopFolder.system, "blockMeshDict", false),
-                    new EntryKey(new[] {"vertices"}), (Foamonary)verticesField),
-                new Entry(new Address(TopFolder.system, "blockMeshDict", false), new EntryKey("blocks"), (Foamonary)blocks),
+                    new EntryKey(new[] {"vertices"}), verticesField),
+                new Entry(new Address(TopFolder.system, "blockMeshDict", false), new EntryKey("blocks"), blocks),
                 //Refinement box CONDITIONS for snappyhexmesh: local refinement for mesh construction NO SIMULATION IS DONE INSIDE
               
                 new Entry(new Address(TopFolder.system, "snappyHexMeshDict.air", false),
@@ -874,7 +874,7 @@ namespace MetaFOAM
 
             AddFileContainer(new MeshContainer(new Address( TopFolder.constant,new []{"triSurface"},this.BuildingRegion.Name), BuildingRegion.Mesh));
 
-            foreach (Entry entry1 in entries) ModLogs.AppendLine(entry1.Modify(this));
+            foreach (Entry entry in entries) ModLogs.AppendLine(entry.Modify(this));
 
             Entry setEntry = new Entry(new Address(TopFolder.system, "air", "topoSetDict"),
                 new EntryKey(new[] {"actions", "0", "sourceInfo", "outsidePoints"}),
@@ -901,9 +901,9 @@ namespace MetaFOAM
                 settings.AddEntry(new (new Address(TopFolder.system, TerrainRegion.Name, "decomposeParDict"), new EntryKey("numberOfSubdomains"), subdomainsNumber));
             }
 
-            foreach (var setting in settings.Entries)
+            foreach (var entry in settings.Entries)
             {
-                ModLogs.AppendLine(setting.Modify(this));
+                ModLogs.AppendLine(entry.Modify(this));
             }
         }
 
