@@ -28,8 +28,8 @@ public class AirRegion : Region
          Foamonary patch = boundaryField.GetFoamonary("front") ?? throw new Exception("'front' Patch was not found in 'U' file.");
          string value = patch.GetValue("flowDir") ?? throw new Exception("Wind direction 'flowDir' was not found in 'U' file.");
          // Unitized so only the direction matters; for example "(3 4 0)" becomes (0.6, 0.8, 0).
-         Vec3 rawWindDirection = ParseVec3(value).Unitized();
-         OutdoorPlane = WindPlane.FromWindDirection(rawWindDirection);
+         Vec3 windDirection = ParseVec3(value).Unitized();
+         OutdoorPlane = WindPlane.FromWindDirection(windDirection);
       }
    }
 

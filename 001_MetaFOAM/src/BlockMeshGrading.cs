@@ -36,7 +36,7 @@ public static class BlockMeshGrading
     /// </summary>
     public static List<(double Fraction, double Cells, double Grading)> RefinementSegments(double f1, double f2, double expansion = 5.0)
     {
-        double n = Math.Max(1.0, expansion);
+        double ratio = Math.Max(1.0, expansion);
         f1 = Math.Clamp(f1, 0.0, 0.9);
         f2 = Math.Clamp(f2, f1, 1.0);
         if (f2 - f1 < 0.08)
@@ -52,27 +52,27 @@ public static class BlockMeshGrading
         bool hasLead = leadLen > 0.03;
         bool hasTail = tailLen > 0.03;
 
-        double r   = f2 - f1 + (hasLead ? 0 : leadLen) + (hasTail ? 0 : tailLen);
-        double nu  = (1.0 + n) * 0.5;
-        double wLo = hasLead ? leadLen / r / nu : 0.0;
-        double wHi = hasTail ? tailLen / r / nu : 0.0;
+        double refineLen = f2 - f1 + (hasLead ? 0 : leadLen) + (hasTail ? 0 : tailLen);
+        double nu  = (1.0 + ratio) * 0.5;
+        double wLo = hasLead ? leadLen / refineLen / nu : 0.0;
+        double wHi = hasTail ? tailLen / refineLen / nu : 0.0;
 
-        double sum = 1.0 / (1.0 + wLo + wHi);
-        double nLo = sum * wLo;
-        double nHi = sum * wHi;
+        double refineCells = 1.0 / (1.0 + wLo + wHi);
+        double nLo = refineCells * wLo;
+        double nHi = refineCells * wHi;
 
         var segments = new List<(double Fraction, double Cells, double Grading)>(3);
         if (hasLead)
         {
             // coarser -> finest approach into the refinement region
-            segments.Add((leadLen, nLo, 1.0 / n));
+            segments.Add((leadLen, nLo, 1.0 / ratio));
         }
         // refinement region: uniform finest cells
-        segments.Add((r, sum, 1.0));
+        segments.Add((refineLen, refineCells, 1.0));
         if (hasTail)
         {
             // finest -> coarser out of the refinement region
-            segments.Add((tailLen, nHi, n));
+            segments.Add((tailLen, nHi, ratio));
         }
         return segments;
     }

@@ -76,8 +76,8 @@ public class BuildingRegion : Region
       // corners[0] is the origin, and corners[1] and corners[3] give the i and j edge vectors; for
       // example an origin of (0,0,0) with corners[1] at (3,4,0) gives i = (3 4 0).
       Vec3 origin = corners[0];
-      Vec3 size_vector_0 = corners[1] - origin;
-      Vec3 size_vector_2 = corners[3] - origin;
+      Vec3 iEdge = corners[1] - origin;
+      Vec3 jEdge = corners[3] - origin;
       STLMesh mesh = box.ToMesh();
       MeshContainer meshContainer = new(new(TopFolder.constant,["triSurface"],Name + "_box"), mesh);
 
@@ -85,11 +85,11 @@ public class BuildingRegion : Region
       
       Foamonary topoSetDict_action_source_info = new();
       topoSetDict_action_source_info.AddValue("origin", $"({origin.X} {origin.Y} {origin.Z})");
-      topoSetDict_action_source_info.AddValue("i", $"({size_vector_0.X} {size_vector_0.Y} {size_vector_0.Z})");
-      topoSetDict_action_source_info.AddValue("j", $"({size_vector_2.X} {size_vector_2.Y} {size_vector_2.Z})");
+      topoSetDict_action_source_info.AddValue("i", $"({iEdge.X} {iEdge.Y} {iEdge.Z})");
+      topoSetDict_action_source_info.AddValue("j", $"({jEdge.X} {jEdge.Y} {jEdge.Z})");
       // k is vertical with length box.Z.Max measured from the origin, so for an origin at z 2 and
       // Z.Max 30 the box reaches z 32.
-      topoSetDict_action_source_info.AddValue("k", $"({0} {0} {box.Z.Max})");
+      topoSetDict_action_source_info.AddValue("k", $"(0 0 {box.Z.Max})");
       
       
       // The order matters: the set is built from the box, the cells in addedCells_layer2 are
@@ -159,14 +159,14 @@ public class BuildingRegion : Region
          {
             // Parentheses become spaces and the text is split, so "(0 293)" gives ["0","293"] and
             // Last() takes the final number.
-            string[] cells_of_T_room
+            string[] firstRowTokens
                = listContainer.GetValues().First()
                   .Replace('(', ' ')
                   .Replace(')', ' ')
                   .Split(' ', StringSplitOptions.RemoveEmptyEntries);
             // Key "1" gets the pair (endTime, last value). Modify is applied to the whole case
             // rather than to this region.
-            Entry end_time_building = new(new(TopFolder.Zero, this.Name, "T_room.dat"), new EntryKey("1"), $"({end_time}   {cells_of_T_room.Last()})", false);
+            Entry end_time_building = new(new(TopFolder.Zero, this.Name, "T_room.dat"), new EntryKey("1"), $"({end_time}   {firstRowTokens.Last()})", false);
             end_time_building.Modify(@case);
             return;
          }

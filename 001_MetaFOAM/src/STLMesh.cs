@@ -283,7 +283,7 @@ public partial class STLMesh
     public string GetASCIIText()
     {
         var estimatedCapacity = (int)Math.Min(Faces.Count * 350L, 100 * 1024 * 1024L);
-        StringBuilder SB = new StringBuilder(estimatedCapacity);
+        StringBuilder sb = new StringBuilder(estimatedCapacity);
 
         Span<char> formattingBuffer = stackalloc char[32];
 
@@ -295,32 +295,32 @@ public partial class STLMesh
 
             var (nx, ny, nz) = CalculateNormal(v1, v2, v3);
 
-            SB.Append("  facet normal ");
-            AppendFormattable(SB, nx, formattingBuffer);
-            SB.Append(" ");
-            AppendFormattable(SB, ny, formattingBuffer);
-            SB.Append(" ");
-            AppendFormattable(SB, nz, formattingBuffer);
-            SB.AppendLine();
+            sb.Append("  facet normal ");
+            AppendFormattable(sb, nx, formattingBuffer);
+            sb.Append(" ");
+            AppendFormattable(sb, ny, formattingBuffer);
+            sb.Append(" ");
+            AppendFormattable(sb, nz, formattingBuffer);
+            sb.AppendLine();
 
-            SB.AppendLine("    outer loop");
-            AppendVertex(SB, v1, formattingBuffer);
-            AppendVertex(SB, v2, formattingBuffer);
-            AppendVertex(SB, v3, formattingBuffer);
-            SB.AppendLine("    endloop");
-            SB.AppendLine("  endfacet");
+            sb.AppendLine("    outer loop");
+            AppendVertex(sb, v1, formattingBuffer);
+            AppendVertex(sb, v2, formattingBuffer);
+            AppendVertex(sb, v3, formattingBuffer);
+            sb.AppendLine("    endloop");
+            sb.AppendLine("  endfacet");
         }
-        return SB.ToString();
+        return sb.ToString();
     }
 
-    void AppendVertex(StringBuilder SB, double[] v, Span<char> formatBuffer)
+    void AppendVertex(StringBuilder sb, double[] v, Span<char> formatBuffer)
     {
-        SB.Append("      vertex ");
-        AppendFormattable(SB, v[0], formatBuffer);
-        SB.Append(" ");
-        AppendFormattable(SB, v[1], formatBuffer);
-        SB.Append(" ");
-        AppendFormattable(SB, v[2], formatBuffer);
-        SB.AppendLine();
+        sb.Append("      vertex ");
+        AppendFormattable(sb, v[0], formatBuffer);
+        sb.Append(" ");
+        AppendFormattable(sb, v[1], formatBuffer);
+        sb.Append(" ");
+        AppendFormattable(sb, v[2], formatBuffer);
+        sb.AppendLine();
     }
 }

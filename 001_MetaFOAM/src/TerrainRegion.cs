@@ -57,21 +57,21 @@ public class TerrainRegion : Region
       // The cast throws InvalidCastException if the case is not an OutdoorPlusCaseCore.
       Vec3[] corners = baseCase.Domain.GetCorners();
       Vec3 origin = corners[0];
-      Vec3 size_vector_0 = corners[1] - origin;
-      Vec3 size_vector_2 = corners[3] - origin;
-      // Each call replaces Mesh with a new bottom-face mesh of the domain, built with the
-      // subdivision count 10.
+      Vec3 iEdge = corners[1] - origin;
+      Vec3 jEdge = corners[3] - origin;
+      // Each call replaces Mesh with a new bottom-face mesh of the domain, built from quads of
+      // size about 10.
       Mesh = MeshPrimitives.SubdividedBottomFace(baseCase.Domain,10);
       
       Foamonary topoSetDict_action_1_source_info = new();
       // The origin is lowered by both thicknesses; a domain corner at z 0 with thicknesses 2 and 3
       // gives z -5, the base of both layers.
       topoSetDict_action_1_source_info.AddValue("origin", FormattableString.Invariant($"({origin.X} {origin.Y} {origin.Z - Thickness01 - Thickness02})"));
-      topoSetDict_action_1_source_info.AddValue("i", FormattableString.Invariant($"({size_vector_0.X} {size_vector_0.Y} {size_vector_0.Z})"));
-      topoSetDict_action_1_source_info.AddValue("j", FormattableString.Invariant($"({size_vector_2.X} {size_vector_2.Y} {size_vector_2.Z})"));
+      topoSetDict_action_1_source_info.AddValue("i", FormattableString.Invariant($"({iEdge.X} {iEdge.Y} {iEdge.Z})"));
+      topoSetDict_action_1_source_info.AddValue("j", FormattableString.Invariant($"({jEdge.X} {jEdge.Y} {jEdge.Z})"));
       // k has length Domain.Z.Max measured from the lowered origin, so with Z.Max 100 and an
       // origin at z -5 the box reaches z 95.
-      topoSetDict_action_1_source_info.AddValue("k", FormattableString.Invariant($"({0} {0} {baseCase.Domain.Z.Max})"));
+      topoSetDict_action_1_source_info.AddValue("k", FormattableString.Invariant($"(0 0 {baseCase.Domain.Z.Max})"));
 
       Foamonary topoSetDict_action_1 = new();
       topoSetDict_action_1.AddValue("name", "terrain_layer1");

@@ -15,13 +15,13 @@ namespace MetaFOAM
             double lateral = 5.0,
             double top = 6.0)
         {
-            double cloudSize = buildings.Size.Z;
-            Vec3 lo = new(buildings.Min.X - upstream * cloudSize,
-                                  buildings.Min.Y - lateral * cloudSize,
+            double cloudHeight = buildings.Size.Z;
+            Vec3 lo = new(buildings.Min.X - upstream * cloudHeight,
+                                  buildings.Min.Y - lateral * cloudHeight,
                                   buildings.Min.Z);
-            Vec3 hi = new(buildings.Max.X + downstream * cloudSize,
-                                  buildings.Max.Y + lateral * cloudSize,
-                                  buildings.Max.Z + top * cloudSize);
+            Vec3 hi = new(buildings.Max.X + downstream * cloudHeight,
+                                  buildings.Max.Y + lateral * cloudHeight,
+                                  buildings.Max.Z + top * cloudHeight);
             return new Aabb(lo, hi);
         }
     }

@@ -14,10 +14,10 @@ public readonly struct WindPlane
     }
     public static WindPlane FromAxes(Vec3 origin, Vec3 xDir, Vec3 yDir)
     {
-        Vec3 up = xDir.Unitized();                                    
+        Vec3 xAxis = xDir.Unitized();                                    
         Vec3 normal = Vec3.Cross(xDir, yDir).Unitized();        
-        Vec3 u2 = Vec3.Cross(normal, up).Unitized();            
-        return new WindPlane(origin, up, u2, normal);
+        Vec3 yAxis = Vec3.Cross(normal, xAxis).Unitized();            
+        return new WindPlane(origin, xAxis, yAxis, normal);
     }
 
     /// <summary>
@@ -26,13 +26,13 @@ public readonly struct WindPlane
     /// </summary>
     public static WindPlane FromWindDirection(Vec3 flowDir)
     {
-        Vec3 up = flowDir.Unitized();
+        Vec3 flow = flowDir.Unitized();
 
         // Horizontal direction perpendicular to the flow
-        Vec3 raw = new Vec3(up.Y, -up.X, 0.0);
-        Vec3 left = raw.Unitized();
+        Vec3 raw = new Vec3(flow.Y, -flow.X, 0.0);
+        Vec3 crossFlow = raw.Unitized();
 
-        return FromAxes(new Vec3(0, 0, 0), left, up);
+        return FromAxes(new Vec3(0, 0, 0), crossFlow, flow);
     }
 
     // Convenience: same basis, new origin.    
@@ -66,7 +66,7 @@ public static class HoyFolderNaming
 
 #endregion Folder naming
 
-#region Indoor fragment records
+#region Indoor source records
 
 /// <summary>Darcy resistivity + Forchheimer drag over a zone. [1/s] per axis.</summary>
 public sealed class IndoorSink
@@ -103,4 +103,4 @@ public sealed class IndoorScalarSource
     public double Rate { get; }
 }
 
-#endregion Indoor fragment records
+#endregion Indoor source records

@@ -41,23 +41,23 @@ public static class WindSystem
 
     /// <summary>
     /// Returns the index of the largest simulated direction strictly below weatherDir. When none is
-    /// below, it wraps to the largest direction overall, despite the minVal name. Equal values keep
+    /// below, it wraps to the largest direction overall. Equal values keep
     /// the first index, and an empty array throws.
     /// </summary>
     public static int NextLowerIndex(int[] simulatedDirs, int weatherDir)
     {
-        var minVal = simulatedDirs[0];
-        var minIdx = 0;
+        var maxVal = simulatedDirs[0];
+        var maxIdx = 0;
         var bestVal = int.MinValue;
         var bestLowerIdx = -1;
 
         for (var i = 0; i < simulatedDirs.Length; i++)
         {
             var val = simulatedDirs[i];
-            if (val > minVal)
+            if (val > maxVal)
             {
-                minVal = val;
-                minIdx = i;
+                maxVal = val;
+                maxIdx = i;
             }
 
             if (val < weatherDir && val > bestVal)
@@ -67,7 +67,7 @@ public static class WindSystem
             }
         }
 
-        return bestLowerIdx == -1 ? minIdx : bestLowerIdx;
+        return bestLowerIdx == -1 ? maxIdx : bestLowerIdx;
     }
 
     /// <summary>
@@ -76,18 +76,18 @@ public static class WindSystem
     /// </summary>
     public static int NextHigherIndex(int[] simulatedDirs, int weatherDir)
     {
-        var maxVal = simulatedDirs[0];
-        var maxIdx = 0;
+        var minVal = simulatedDirs[0];
+        var minIdx = 0;
         var bestVal = int.MaxValue;
         var bestHigherIdx = -1;
 
         for (var i = 0; i < simulatedDirs.Length; i++)
         {
             var val = simulatedDirs[i];
-            if (val < maxVal)
+            if (val < minVal)
             {
-                maxVal = val;
-                maxIdx = i;
+                minVal = val;
+                minIdx = i;
             }
 
             if (val > weatherDir && val < bestVal)
@@ -97,7 +97,7 @@ public static class WindSystem
             }
         }
 
-        return bestHigherIdx == -1 ? maxIdx : bestHigherIdx;
+        return bestHigherIdx == -1 ? minIdx : bestHigherIdx;
     }
 
     public static int ClosestIndex(int[] simulatedDirs, int weatherDir)
@@ -176,11 +176,11 @@ public static class WindSystem
                         // between simulated 270 and 0 gives distances 80 and 10, so the low weight
                         // is 1 − 80/90 ≈ 0.11 and the high weight is 1 − 10/90 ≈ 0.89; the pair
                         // always sums to 1.
-                        double distH = AngularDistance(weatherDir, simLow);
-                        double distG = AngularDistance(weatherDir, simUp);
-                        var total = distH + distG;
-                        dirToLowWt[weatherDir] = 1.0 - distH / total;
-                        dirToHighWt[weatherDir] = 1.0 - distG / total;
+                        double distLow = AngularDistance(weatherDir, simLow);
+                        double distHigh = AngularDistance(weatherDir, simUp);
+                        var total = distLow + distHigh;
+                        dirToLowWt[weatherDir] = 1.0 - distLow / total;
+                        dirToHighWt[weatherDir] = 1.0 - distHigh / total;
                     }
                 }
 
@@ -253,10 +253,10 @@ public static class WindSystem
         var denom = new double[dirCount];
         for (var d = 0; d < dirCount; d++)
         {
-            var d2 = uRefPerDir[d] * profileRatio;
+            var refSpeedAtProbe = uRefPerDir[d] * profileRatio;
             // Floors the denominator at 1e-10, so a zero or negative reference speed yields very
             // large positive factors rather than a division by zero.
-            denom[d] = d2 < 1e-10 ? 1e-10 : d2;
+            denom[d] = refSpeedAtProbe < 1e-10 ? 1e-10 : refSpeedAtProbe;
         }
 
         var factors = new double[numProbes, dirCount];
