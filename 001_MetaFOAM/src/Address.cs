@@ -156,13 +156,13 @@ namespace MetaFOAM
                 _ => TopFolder.ToString()
             };
 
-            char delimeter = Path.DirectorySeparatorChar;
+            char separator = Path.DirectorySeparatorChar;
             var address = new System.Text.StringBuilder();
             address.Append(topF);
 
             if (!string.IsNullOrEmpty(RegionFolder))
             {
-                address.Append(delimeter);
+                address.Append(separator);
                 address.Append(RegionFolder);
             }
 
@@ -170,12 +170,12 @@ namespace MetaFOAM
             {
                 foreach (var folder in MiddleFolders)
                 {
-                    address.Append(delimeter);
+                    address.Append(separator);
                     address.Append(folder);
                 }
             }
 
-            address.Append(delimeter);
+            address.Append(separator);
             address.Append(FileName);
 
             return address.ToString();
@@ -214,14 +214,14 @@ namespace MetaFOAM
                 _ => TopFolder.ToString()
             };            
 
-            char delimeter = Path.DirectorySeparatorChar;
+            char separator = Path.DirectorySeparatorChar;
             var address = new System.Text.StringBuilder();
 
             address.Append(topF);
 
             if (!string.IsNullOrEmpty(RegionFolder))
             {
-                address.Append(delimeter);
+                address.Append(separator);
                 address.Append(RegionFolder);
             }
 
@@ -229,7 +229,7 @@ namespace MetaFOAM
             {
                 foreach (var folder in MiddleFolders)
                 {
-                    address.Append(delimeter);
+                    address.Append(separator);
                     address.Append(folder);
                 }
             }

@@ -84,8 +84,8 @@ public abstract class Case : DirectoryContainer
     public string WriteCase()
     {
         Util.ValidateIdentifier(this.Name);
-        StringBuilder SBLogs = new StringBuilder();
-        SBLogs.AppendLine("--- CASE WRITING LOGS ---");
+        StringBuilder logs = new StringBuilder();
+        logs.AppendLine("--- CASE WRITING LOGS ---");
 
         if (!Directory.Exists(this.CaseDir)) { Directory.CreateDirectory(this.CaseDir); }
 
@@ -97,7 +97,7 @@ public abstract class Case : DirectoryContainer
         {
             bool success = FC.Write(CaseDir);
             string message = success ? $"{FC.GetType()} '{FC.Address.FileName}' was written" : $"{FC.GetType()} '{FC.Address.FileName}' was NOT written";
-            lock (logLock) { SBLogs.AppendLine(message); }
+            lock (logLock) { logs.AppendLine(message); }
         });
 
         // If the delete fails, FileMode.Create below still truncates the existing file to zero
@@ -111,7 +111,7 @@ public abstract class Case : DirectoryContainer
                 try { File.Delete(foamPath); }
                 catch (IOException ex)
                 {
-                    SBLogs.AppendLine(
+                    logs.AppendLine(
                         $"WARNING: Unable to delete Paraview file '{foamPath}': {ex.Message}");
                 }
             }
@@ -121,7 +121,7 @@ public abstract class Case : DirectoryContainer
         }
         catch (Exception ex)
         {
-            SBLogs.AppendLine(
+            logs.AppendLine(
                 $"WARNING: Unable to create Paraview file '{foamPath}': {ex.Message}");
         }
 
@@ -131,11 +131,11 @@ public abstract class Case : DirectoryContainer
             string statePath = Path.Combine(CaseDir, "main_scene.pvsm");
             try
             {
-                using Stream statePackage = typeof(Case).Assembly
+                using Stream stateStream = typeof(Case).Assembly
                     .GetManifestResourceStream(ParaviewStateResourceName)
                     ?? throw new InvalidOperationException(
                         $"Embedded ParaView state '{ParaviewStateResourceName}' was not found.");
-                using StreamReader reader = new(statePackage);
+                using StreamReader reader = new(stateStream);
                 string state = reader.ReadToEnd();
                 string fullCaseDir = Path.GetFullPath(CaseDir);
                 // The full path is XML-escaped before substitution so characters such as & or < in
@@ -144,17 +144,17 @@ public abstract class Case : DirectoryContainer
                 state = SubstituteCaseDir(state, xmlCaseDir);
                 // UTF8Encoding(false) writes the file without a byte-order mark.
                 File.WriteAllText(statePath, state, new UTF8Encoding(false));
-                SBLogs.AppendLine(
+                logs.AppendLine(
                     $"ParaView state '{Path.GetFileName(statePath)}' was written");
             }
             catch (Exception ex)
             {
-                SBLogs.AppendLine(
+                logs.AppendLine(
                     $"WARNING: Unable to create ParaView state '{statePath}': {ex.Message}");
             }
         }
 
-        return SBLogs.ToString();
+        return logs.ToString();
     }
 
     /// <summary>

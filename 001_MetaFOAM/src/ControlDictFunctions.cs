@@ -22,10 +22,10 @@ public static class ControlDictFunctions
             string.IsNullOrWhiteSpace(memberBlock)) return text;
 
         var block = Indent(memberBlock.TrimEnd(), "    ");
-        var (b, e) = FindBlockBraces(text, blockKeyword);
+        var (open, close) = FindBlockBraces(text, blockKeyword);
         // This branch is also taken when the braces never balance, and then a fresh block is
         // appended even though the keyword exists.
-        if (b < 0 || e < 0)
+        if (open < 0 || close < 0)
         {
             var sep = text.Length == 0 || text.EndsWith("\n") ? "" : "\n";
             return text + sep + blockKeyword + "\n{\n" + block + "\n}\n";
@@ -34,9 +34,9 @@ public static class ControlDictFunctions
         // An existing member is the name as a whole word followed by optional whitespace and a
         // brace, anywhere inside the block. If one is found the text is left as is, so repeated
         // calls insert only once.
-        if (ContainsMemberNamed(text, memberName, b + 1, e)) return text;
+        if (ContainsMemberNamed(text, memberName, open + 1, close)) return text;
 
-        var insertAt = b + 1;
+        var insertAt = open + 1;
         return text[..insertAt] + "\n" + block + "\n" + text[insertAt..];
     }
 
@@ -84,10 +84,10 @@ public static class ControlDictFunctions
         var idx = start;
         while ((idx = text.IndexOf(word, idx, StringComparison.Ordinal)) >= 0)
         {
-            var a = idx == 0 || !IsWordChar(text[idx - 1]);
+            var startsAtBoundary = idx == 0 || !IsWordChar(text[idx - 1]);
             var after = idx + word.Length;
-            var b = after >= text.Length || !IsWordChar(text[after]);
-            if (a && b) return idx;
+            var endsAtBoundary = after >= text.Length || !IsWordChar(text[after]);
+            if (startsAtBoundary && endsAtBoundary) return idx;
             // Skips a match that is part of a longer identifier, such as probes inside
             // probesLocal.
             idx += word.Length;

@@ -44,13 +44,13 @@ public abstract class DirectoryContainer
     {
         Name = name;
 
-        var baseNamespace = $"MetaFOAM" + ".Resources.";
+        var baseNamespace = "MetaFOAM.Resources.";
         // GetRegionDirectoryPath is called virtually from the base constructor, so an override
         // runs before the derived constructor body and cannot rely on that type's fields.
         // Separators become dots to match resource names: a path "constant/fluid" gives
         // "MetaFOAM.Resources.constant.fluid.", while the base empty path gives
         // "MetaFOAM.Resources..".
-        var nameSpace = baseNamespace + GetRegionDirectoryPath().Replace("/", ".").Replace("\\", ".") + ".";
+        var resourcePrefix = baseNamespace + GetRegionDirectoryPath().Replace("/", ".").Replace("\\", ".") + ".";
         var assembly = Assembly.GetExecutingAssembly();
         var resourceNames = assembly.GetManifestResourceNames();
         var fileContainers = new List<FileContainer>();
@@ -59,14 +59,14 @@ public abstract class DirectoryContainer
         {
             // Prefix matching also picks up .json resources in folders nested below the region
             // folder.
-            if (resource.StartsWith(nameSpace) && resource.EndsWith(".json"))
+            if (resource.StartsWith(resourcePrefix) && resource.EndsWith(".json"))
             {
                 using var stream = assembly.GetManifestResourceStream(resource);
                 if (stream == null)
                     throw new FileNotFoundException("Resource not found: " + resource);
                 using var reader = new StreamReader(stream);
-                var str = reader.ReadToEnd();
-                var fileContainer = Util.DeSerialize(str);
+                var json = reader.ReadToEnd();
+                var fileContainer = Util.DeSerialize(json);
                 if (fileContainer != null)
                 {
                     fileContainers.Add(fileContainer);
@@ -163,8 +163,7 @@ public abstract class DirectoryContainer
     public List<ListContainer> GetListContainers()
     {
         var toReturn = new List<ListContainer>();
-        var fileContainers = FileContainers;
-        foreach (var fileContainer in fileContainers)
+        foreach (var fileContainer in FileContainers)
             if (fileContainer is ListContainer listContainer)
                 toReturn.Add(listContainer);
 
@@ -174,8 +173,7 @@ public abstract class DirectoryContainer
     public List<ScriptContainer> GetScriptContainers()
     {
         var toReturn = new List<ScriptContainer>();
-        var fileContainers = FileContainers;
-        foreach (var fileContainer in fileContainers)
+        foreach (var fileContainer in FileContainers)
             if (fileContainer is ScriptContainer scriptContainer)
                 toReturn.Add(scriptContainer);
 
@@ -185,8 +183,7 @@ public abstract class DirectoryContainer
     public List<MeshContainer> GetMeshContainers()
     {
         var toReturn = new List<MeshContainer>();
-        var fileContainers = FileContainers;
-        foreach (var fileContainer in fileContainers)
+        foreach (var fileContainer in FileContainers)
             if (fileContainer is MeshContainer meshContainer)
                 toReturn.Add(meshContainer);
 
@@ -197,8 +194,7 @@ public abstract class DirectoryContainer
     public List<DictionaryContainer> GetDictionaryContainers()
     {
         var toReturn = new List<DictionaryContainer>();
-        var fileContainers = FileContainers;
-        foreach (var fileContainer in fileContainers)
+        foreach (var fileContainer in FileContainers)
             if (fileContainer is DictionaryContainer dictionaryContainer)
                 toReturn.Add(dictionaryContainer);
 
@@ -208,8 +204,7 @@ public abstract class DirectoryContainer
     public List<TextContainer> GetTextContainers()
     {
         var toReturn = new List<TextContainer>();
-        var fileContainers = FileContainers;
-        foreach (var fileContainer in fileContainers)
+        foreach (var fileContainer in FileContainers)
             if (fileContainer is TextContainer textContainer)
                 toReturn.Add(textContainer);
 

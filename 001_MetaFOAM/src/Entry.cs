@@ -30,10 +30,10 @@ namespace MetaFOAM
 
         public bool AddToLast { get; }
 
-        public string Modify(DirectoryContainer DC)
+        public string Modify(DirectoryContainer container)
         {
             string errorMess = string.Empty;
-            if (DC.TryGetFileContainer(Address, out FileContainer fileContainer, out int Lenght, false))
+            if (container.TryGetFileContainer(Address, out FileContainer fileContainer, out _, false))
             {
                 string key = Key.ToString();
                 if (fileContainer is ListContainer)

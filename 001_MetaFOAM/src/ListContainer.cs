@@ -64,9 +64,9 @@ namespace MetaFOAM
         {
             Foamist mainList = new Foamist();
             
-            foreach (string rawLine_ in lines)
+            foreach (string rawLine in lines)
             {
-                ReadOnlySpan<char> lineSpan = rawLine_.AsSpan().Trim();
+                ReadOnlySpan<char> lineSpan = rawLine.AsSpan().Trim();
 
                 // Skip empty lines and terminators
                 if (lineSpan.IsEmpty || lineSpan.SequenceEqual(";")) continue;
@@ -91,40 +91,40 @@ namespace MetaFOAM
                 valueListFoamist.AddValue(key);
 
                 // --- Parse the Value or Vector ---
-                int tupleIndex = 0;
-                int componentIndex = 0;
+                int componentCount = 0;
+                int pos = 0;
                 string? x = null, y = null, z = null;
 
-                while (componentIndex < valueOrVectorSpan.Length && tupleIndex < 3)
+                while (pos < valueOrVectorSpan.Length && componentCount < 3)
                 {
                     // Skip any leading separators (spaces, tabs, parentheses) between tokens
-                    while (componentIndex < valueOrVectorSpan.Length && IsSeparator(valueOrVectorSpan[componentIndex]))
+                    while (pos < valueOrVectorSpan.Length && IsSeparator(valueOrVectorSpan[pos]))
                     {
-                        componentIndex++;
+                        pos++;
                     }
 
-                    if (componentIndex >= valueOrVectorSpan.Length) break;
+                    if (pos >= valueOrVectorSpan.Length) break;
 
                     // Find the next space, tab, or parenthesis. 
                     // This instantly terminates the expression at ')'.
-                    int start = componentIndex;
-                    while (componentIndex < valueOrVectorSpan.Length && !IsSeparator(valueOrVectorSpan[componentIndex]))
+                    int start = pos;
+                    while (pos < valueOrVectorSpan.Length && !IsSeparator(valueOrVectorSpan[pos]))
                     {
-                        componentIndex++;
+                        pos++;
                     }
 
                     // Isolate the pure exact OpenFOAM number string directly without regex overhead
-                    var span = valueOrVectorSpan.Slice(start, componentIndex - start);
+                    var span = valueOrVectorSpan.Slice(start, pos - start);
                     string token = span.ToString();
 
-                    if (tupleIndex == 0) x = token;
-                    else if (tupleIndex == 1) y = token;
+                    if (componentCount == 0) x = token;
+                    else if (componentCount == 1) y = token;
                     else z = token;
 
-                    tupleIndex++;
+                    componentCount++;
                 }
 
-                if (tupleIndex > 1) // Indicates a vector format was successfully parsed
+                if (componentCount > 1) // Indicates a vector format was successfully parsed
                 {
                     ContainsVectors = true;
 
@@ -136,7 +136,7 @@ namespace MetaFOAM
 
                     valueListFoamist.AddFoamist(vecFoamist);
                 }
-                else if (tupleIndex == 1 && x != null)
+                else if (componentCount == 1 && x != null)
                 {
                     // Standard scalar value (string or number)
                     valueListFoamist.AddValue(x);

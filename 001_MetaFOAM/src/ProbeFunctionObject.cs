@@ -75,9 +75,9 @@ public static class ProbeFunctionObject
                 // start of a line; Regex.Escape keeps dots and other symbols in the name literal.
                 // Example: a file probes1 whose text begins "probes1 {" and contains "type
                 // probes;" passes both tests.
-                var isCodedTop = Regex.IsMatch(text, @"(^|\n)\s*" + Regex.Escape(dictName) + @"\s*\{");
+                var hasNamedTopBlock = Regex.IsMatch(text, @"(^|\n)\s*" + Regex.Escape(dictName) + @"\s*\{");
                 var isType = Regex.IsMatch(text, @"\btype\s+probes\s*;");
-                if (isCodedTop && isType) found.Add(dictName);
+                if (hasNamedTopBlock && isType) found.Add(dictName);
             }
             catch
             {

@@ -34,9 +34,9 @@ namespace MetaFOAM
             // the lists are not shared with toCopy. Addresses are taken as copied, without
             // re-applying the region name.
             var copiedContainers = new List<FileContainer>();
-            foreach (var value in toCopy.FileContainers)
+            foreach (var container in toCopy.FileContainers)
             {
-                copiedContainers.Add(value.Copy());
+                copiedContainers.Add(container.Copy());
             }
             FileContainers = copiedContainers;
             Setting = new Setting(toCopy.Setting);

@@ -166,15 +166,15 @@ public static class FvModels
     private static Foamonary CartesianAxes()
     {
         // Identity axes: e1 points along x and e2 along y, with the origin at zero.
-        var e1 = new Foamonary();
-        e1.AddValue("type", "axesRotation");
-        e1.AddValue("e1", "(1 0 0)");
-        e1.AddValue("e2", "(0 1 0)");
-        var system = new Foamonary();
-        system.AddValue("type", "cartesian");
-        system.AddValue("origin", "(0 0 0)");
-        system.AddFoamanary("coordinateRotation", e1);
-        return system;
+        var rotation = new Foamonary();
+        rotation.AddValue("type", "axesRotation");
+        rotation.AddValue("e1", "(1 0 0)");
+        rotation.AddValue("e2", "(0 1 0)");
+        var coordinateSystem = new Foamonary();
+        coordinateSystem.AddValue("type", "cartesian");
+        coordinateSystem.AddValue("origin", "(0 0 0)");
+        coordinateSystem.AddFoamanary("coordinateRotation", rotation);
+        return coordinateSystem;
     }
 
     /// <summary>
