@@ -95,32 +95,32 @@ public static class CampusDefaults
                 stl("Vegetation.stl"), VegetationLad)
             : null;
 
-        Setting bm = BuildingMeshSettings();
+        Setting buildingSetting = BuildingMeshSettings();
         // Constant room temperature seed for the buildings region.
-        bm.AddEntry(new Entry(
+        buildingSetting.AddEntry(new Entry(
             new Address(TopFolder.Zero, "buildings", "T_room.dat"),
             new EntryKey("0"), $"(0   {RoomTempK})", false));
         // Both building layers get rho 1600, cap 1000 and lambda1 0.682 under the
         // HamMode-dependent model; only the zone name differs.
-        AddMaterial(bm, "buildings", "buildings_layer1", BuildingModel,
+        AddMaterial(buildingSetting, "buildings", "buildings_layer1", BuildingModel,
             1600, 1000, lambda1: 0.682, lambda2: 0.0);
-        AddMaterial(bm, "buildings", "buildings_layer2", BuildingModel,
+        AddMaterial(buildingSetting, "buildings", "buildings_layer2", BuildingModel,
             1600, 1000, lambda1: 0.682, lambda2: 0.0);
-        BuildingRegion building = new BuildingRegion("buildings", bm,
+        BuildingRegion building = new BuildingRegion("buildings", buildingSetting,
             stl("Building.stl"));
 
-        // tm stays null without terrain, matching the null TerrainRegion below.
-        Setting? tm = null;
+        // terrainSetting stays null without terrain, matching the null TerrainRegion below.
+        Setting? terrainSetting = null;
         if (withTerrain)
         {
-            tm = new Setting();
-            AddMaterial(tm, "terrain", "terrain_layer1", TerrainSurfModel,
+            terrainSetting = new Setting();
+            AddMaterial(terrainSetting, "terrain", "terrain_layer1", TerrainSurfModel,
                 1980, 820, lambda1: 1.35, lambda2: 0.0);
-            AddMaterial(tm, "terrain", "terrain_layer2", TerrainSoilModel,
+            AddMaterial(terrainSetting, "terrain", "terrain_layer2", TerrainSoilModel,
                 1150, 650, lambda1: 1.5, lambda2: 0.0);
         }
         TerrainRegion? terrain = withTerrain
-            ? new TerrainRegion(tm, TerrainSurfaceThickness, TerrainSoilThickness)
+            ? new TerrainRegion(terrainSetting, TerrainSurfaceThickness, TerrainSoilThickness)
             : null;
 
         // Holds entries not tied to one region: the partition count, the solar tables and the
@@ -167,7 +167,7 @@ public static class CampusDefaults
         new Entry(cd, new EntryKey("endTime"),
             Env("EDDY_ENDTIME") ?? EndTime, false).Modify(c);
         new Entry(cd, new EntryKey("writeInterval"), "1", false).Modify(c);
-        new Entry(cd, new EntryKey("minFluidIteration"), "2", false).Modify(c);
+        new Entry(cd, new EntryKey("minFluidIteration"), MinFluidIteration, false).Modify(c);
         new Entry(cd, new EntryKey("maxFluidIteration"), MaxFluidIteration, false).Modify(c);
         // The tuning keys below are written only when their variable is set and non-empty;
         // otherwise this method leaves those controlDict keys alone.

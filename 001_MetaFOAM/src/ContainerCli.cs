@@ -35,8 +35,8 @@ public static class ContainerCli
     public static string CliName(string? cliPath)
     {
         if (string.IsNullOrEmpty(cliPath)) return "docker";
-        var slash = cliPath.Split('/', '\\');
-        return Path.GetFileNameWithoutExtension(slash[^1]);
+        var segments = cliPath.Split('/', '\\');
+        return Path.GetFileNameWithoutExtension(segments[^1]);
     }
 
     public static string DaemonDownMessage(string? cliPath)

@@ -42,10 +42,10 @@ public static class DecompositionAdvisor
 
         // Integer ceiling division. 120,000 cells gives (120,000 + 49,999) / 50,000 = 3 ranks. On
         // an 8-core host usable is 7, so 1,000,000 cells (20 ranks) is clamped to 7.
-        long rawl = (cells + TargetCellsPerCore - 1) / TargetCellsPerCore;
+        long ranks = (cells + TargetCellsPerCore - 1) / TargetCellsPerCore;
         // The long result is capped at int.MaxValue before the cast, so a huge count cannot wrap
         // to a negative int.
-        return Math.Clamp((int)Math.Min(int.MaxValue, rawl), 1, usable);
+        return Math.Clamp((int)Math.Min(int.MaxValue, ranks), 1, usable);
     }
 
     /// <summary>
@@ -63,8 +63,8 @@ public static class DecompositionAdvisor
 
         // Same rounding with the larger target: 250,000 final cells gives 349,999 / 100,000 = 3
         // ranks.
-        long rawl = (finalCells + MeshingTargetCellsPerCore - 1) / MeshingTargetCellsPerCore;
-        return Math.Clamp((int)Math.Min(int.MaxValue, rawl), 1, usable);
+        long ranks = (finalCells + MeshingTargetCellsPerCore - 1) / MeshingTargetCellsPerCore;
+        return Math.Clamp((int)Math.Min(int.MaxValue, ranks), 1, usable);
     }
 
     /// <summary>

@@ -1,7 +1,7 @@
 namespace MetaFOAM;
 
 /// <summary>
-/// Pure command-list builders for an OpenFOAM v13 steady-state SIMPLE wind case: the
+/// Pure command-list builders for an OpenFOAM 12 steady-state SIMPLE wind case: the
 /// castellated-hex-mesh generation sequence (blockMesh -> snappyHexMesh [-> topoSet] ->
 /// checkMesh), the pre-solve steps that turn an uploaded mesh into a runnable
 /// <c>constant/polyMesh</c>, and the solve sequence. Independent of any particular engine
@@ -176,10 +176,10 @@ public static class SimpleWindSteps
             if (doWarmup)
             {
                 parallelCommands.AddRange(WarmupOverrideCommands(warmup!));
-                parallelCommands.Add(Mpi(mpiLauncher, numberOfCpus) + " foamRun -solver incompressibleFluid -parallel 2>&1 | tee -a run_01a_warmup.txt");
+                parallelCommands.Add(Mpi(mpiLauncher, numberOfCpus) + $" {SolverCommand} -parallel 2>&1 | tee -a run_01a_warmup.txt");
                 parallelCommands.AddRange(WarmupRestoreCommands(warmup!));
             }
-            parallelCommands.Add(Mpi(mpiLauncher, numberOfCpus) + " foamRun -solver incompressibleFluid -parallel 2>&1 | tee -a run_01_foamRun.txt");
+            parallelCommands.Add(Mpi(mpiLauncher, numberOfCpus) + $" {SolverCommand} -parallel 2>&1 | tee -a run_01_foamRun.txt");
             parallelCommands.Add("reconstructPar -latestTime 2>&1 | tee -a run_02_reconstructPar.txt");
             parallelCommands.Add("rm -rf processor*");
             steps.Add(new OpenFoamStep(1, "01_foamRun", "run_01_foamRun.txt", parallelCommands));
@@ -194,10 +194,10 @@ public static class SimpleWindSteps
             if (doWarmup)
             {
                 serialCommands.AddRange(WarmupOverrideCommands(warmup!));
-                serialCommands.Add($"foamRun -solver incompressibleFluid 2>&1 | tee -a run_01a_warmup.txt");
+                serialCommands.Add($"{SolverCommand} 2>&1 | tee -a run_01a_warmup.txt");
                 serialCommands.AddRange(WarmupRestoreCommands(warmup!));
             }
-            serialCommands.Add($"foamRun -solver incompressibleFluid 2>&1 | tee -a run_01_foamRun.txt");
+            serialCommands.Add($"{SolverCommand} 2>&1 | tee -a run_01_foamRun.txt");
             steps.Add(new OpenFoamStep(1, "01_foamRun", "run_01_foamRun.txt", serialCommands));
         }
 

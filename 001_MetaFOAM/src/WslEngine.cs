@@ -29,10 +29,10 @@ public sealed class WslEngine : IOpenFoamEngine
             reason = "wsl.exe was not found — install WSL first (wsl --install in an admin prompt).";
             return false;
         }
-        var skip = WslHealth.DiagnoseKnownIncompatibility();
-        if (skip is not null)
+        var incompatibility = WslHealth.DiagnoseKnownIncompatibility();
+        if (incompatibility is not null)
         {
-            reason = skip;
+            reason = incompatibility;
             return false;
         }
         reason = string.Empty;
