@@ -13,7 +13,7 @@ public static class PressureCoefficient
         return (VonKarman * uref / Math.Log((zref + z0) / z0)) / VonKarman * Math.Log((Math.Max(0, height) + z0) / z0);
     }
     public static double DynamicPressure(double u) => 0.5 * AirDensity * u * u;
-    /// Builds the "C_p" FoamDictionary (pressure coefficient).
+    /// Builds the "Cp" pressure-coefficient function object as a Foamonary.
     public static Foamonary Build(
         (double X, double Y, double Z) flowDirUnit,
         double uAtHeight,

@@ -10,7 +10,7 @@ using System.Text.Json.Serialization;
 namespace MetaFOAM
 {
     /// <summary>
-    /// Class for value definitions used in .foam files
+    /// Class for value definitions used in OpenFOAM dictionary files
     /// e.g.: "pressure uniform 10;"
     /// Instance can also be created from string using Constructor with string argument
     /// </summary>
@@ -21,9 +21,9 @@ namespace MetaFOAM
         }
 
         /// <summary>
-        /// Parses a single .foam file line
+        /// Parses a single dictionary line
         /// </summary>
-        /// <param name="stringVal">Single .foam file line containing value, e.g. "pressure uniform 10;"</param>
+        /// <param name="stringVal">Single dictionary line containing value, e.g. "pressure uniform 10;"</param>
         public Value(string stringVal)
         {
             // Drops the semicolon at the end and the outer spaces, so "pressure uniform 10;"
